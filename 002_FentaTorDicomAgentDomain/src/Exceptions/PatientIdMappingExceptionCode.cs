@@ -9,6 +9,7 @@ namespace FentaTor.DicomAgent.Domain.Exceptions
         GeneratePatientIdRuleValueNullOrEmpty,
         GeneratePatientIdRuleValueInvalid,
         AnonymizedPatientIdNullOrEmpty,
-        DatabaseError
+        DatabaseError,
+        UnknownError
     }
 }

@@ -9,6 +9,7 @@ namespace FentaTor.DicomAgent.Domain.Exceptions
         GeneratePatientNameRuleValueNullOrEmpty,
         GeneratePatientNameRuleValueInvalid,
         AnonymizedPatientNameNullOrEmpty,
-        DatabaseError
+        DatabaseError,
+        UnknownError
     }
 }

@@ -3,10 +3,7 @@ using System.Threading.Tasks;
 using FentaTor.DicomAgent.Application.FileSystem;
 using FentaTor.DicomAgent.Application.Scps.Dtos;
 using FentaTor.DicomAgent.Domain.AggregatesModel.SCPServiceAggregate;
-using FentaTor.DicomAgent.Domain.Enums;
 using FentaTor.DicomAgent.Domain.Exceptions;
-using FentaTor.DicomAgent.Domain.Extensions;
-using FentaTor.DicomAgent.Domain.ValueObjects;
 using FentaTor.DicomAgent.Infrastructure.RemoteServer;
 
 namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers

@@ -11,6 +11,13 @@ namespace FentaTor.DicomAgent.Domain.AggregatesModel.SCPServiceAggregate
         Paused,
         Pausing,
         Starting,
-        Stopping
+        Stopping,
+        Suspended,
+        FailedToStart,
+        On = Running,
+        Off = Stopped,
+        CrashRecovery = Starting,
+        Reconnecting = Suspended,
+        Error = FailedToStart
     }
 }
