@@ -39,29 +39,34 @@ namespace FentaTor.DicomAgent.Web
       try
       {
         var host = CreateHostBuilder(args).Build();
-        using (var scope = host.Services.CreateScope())
-        {
-          var services = scope.ServiceProvider;
-          var configuration = services.GetRequiredService<IConfiguration>();
-
-          var dbContext = services.GetRequiredService<ScpServiceContext>();
-          dbContext.Database.Migrate();
-
-          var scpMgr = services.GetRequiredService<ICStoreScpMgr>();
-          scpMgr.SetTemporaryDicomStorePath(Environment.ExpandEnvironmentVariables(configuration.GetSection("TemporaryDicomStorePath").Value));
-
-          // Register a private UID for Varian Ethos RT Plan storage
-          DicomUID varianEclipseRtPlan = new DicomUID("1.2.246.352.70.1.70", "PrivateRTPlanStorageVarianEthos", DicomUidType.SOPClass, false);
-          DicomUID.Register(varianEclipseRtPlan);
-
-          var mediator = services.GetRequiredService<IMediator>();
-          var response = await mediator.Send(new StartAllScpServicesCommand());
-        }
+        await InitializeAsync(host);
         await host.RunAsync();
       }
       catch (Exception ex)
       {
         Log.Fatal("Error starting application: " + ex.Message);
+      }
+    }
+
+    public static async Task InitializeAsync(IHost host)
+    {
+      using (var scope = host.Services.CreateScope())
+      {
+        var services = scope.ServiceProvider;
+        var configuration = services.GetRequiredService<IConfiguration>();
+
+        var dbContext = services.GetRequiredService<ScpServiceContext>();
+        dbContext.Database.Migrate();
+
+        var scpMgr = services.GetRequiredService<ICStoreScpMgr>();
+        scpMgr.SetTemporaryDicomStorePath(Environment.ExpandEnvironmentVariables(configuration.GetSection("TemporaryDicomStorePath").Value));
+
+        // Register a private UID for Varian Ethos RT Plan storage
+        DicomUID varianEclipseRtPlan = new DicomUID("1.2.246.352.70.1.70", "PrivateRTPlanStorageVarianEthos", DicomUidType.SOPClass, false);
+        DicomUID.Register(varianEclipseRtPlan);
+
+        var mediator = services.GetRequiredService<IMediator>();
+        var response = await mediator.Send(new StartAllScpServicesCommand());
       }
     }
 

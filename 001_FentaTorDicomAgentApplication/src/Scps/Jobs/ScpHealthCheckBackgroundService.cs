@@ -68,9 +68,7 @@ namespace FentaTor.DicomAgent.Application.Scps.Jobs
             _scpCommandValidator = scpCommandValidator ?? throw new ArgumentNullException(nameof(scpCommandValidator));
             _retryProvider = retryProvider ?? throw new ArgumentNullException(nameof(retryProvider));
             _initialMaxRetry = configuration.GetValue<int?>("ScpHealthCheck:InitialMaxRetry") ?? _defaultInitialMaxRetry;
-            // The configuration key is spelled "InitiaRetryDelay", and a setting must use that
-            // exact key to override the default.
-            _initialRetryDelay = configuration.GetValue<int?>("ScpHealthCheck:InitiaRetryDelay") ?? _defaultInitialRetryDelay;
+            _initialRetryDelay = configuration.GetValue<int?>("ScpHealthCheck:InitialRetryDelay") ?? _defaultInitialRetryDelay;
             _healthCheckInterval = configuration.GetValue<int?>("ScpHealthCheck:HealthCheckInterval") ?? _defaultHealthCheckInterval;
             // A value of zero or less turns off reconnecting, and a failing service is then
             // switched Off straight away.

@@ -1,0 +1,18 @@
+// Stand-in for the FentaTor .NET SDK: a series of uploads processed into one workspace.
+using System.Collections.Generic;
+
+namespace FentaTor.Upload
+{
+    public class UploadBatch
+    {
+        public UploadBatch(string workspaceId, IList<UploadProcessingResult> results)
+        {
+            WorkspaceId = workspaceId;
+            Results = results;
+        }
+
+        public string WorkspaceId { get; }
+
+        public IList<UploadProcessingResult> Results { get; }
+    }
+}
