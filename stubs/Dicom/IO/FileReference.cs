@@ -18,7 +18,7 @@ namespace Dicom.IO
     {
         public FileReference(string fileName)
         {
-            Name = Path.GetFullPath(fileName);
+            Name = fileName ?? throw new System.ArgumentNullException(nameof(fileName));
         }
 
         public string Name { get; }

@@ -1,0 +1,9 @@
+namespace FentaTor.DicomAgent.Infrastructure.RemoteServer.Models
+{
+    public class FentaTorDomainStatus
+    {
+        public bool IsOk { get; set; }
+
+        public string ErrorMessage { get; set; }
+    }
+}
