@@ -3,23 +3,17 @@ namespace Dicom.Network
 {
     public class DicomCEchoRequest
     {
-        internal DicomCEchoRequest(ushort messageID)
+        internal DicomCEchoRequest()
         {
-            MessageID = messageID;
         }
-
-        internal ushort MessageID { get; }
     }
 
     public class DicomCEchoResponse
     {
         public DicomCEchoResponse(DicomCEchoRequest request, DicomStatus status)
         {
-            Request = request;
             Status = status;
         }
-
-        internal DicomCEchoRequest Request { get; }
 
         internal DicomStatus Status { get; }
     }
@@ -28,27 +22,19 @@ namespace Dicom.Network
     {
         /// <summary>A request for a Part 10 file on disk; File.Name is that path.</summary>
         public DicomCStoreRequest(string path, DicomPriority priority)
-            : this(DicomFile.Open(path))
         {
-        }
-
-        internal DicomCStoreRequest(DicomFile file)
-        {
-            File = file;
-            SOPClassUID = DicomUID.Parse(file.Dataset.GetString(DicomTag.SOPClassUID));
-            SOPInstanceUID = DicomUID.Parse(file.Dataset.GetString(DicomTag.SOPInstanceUID));
+            File = DicomFile.Open(path);
+            SOPClassUID = DicomUID.Parse(File.Dataset.GetString(DicomTag.SOPClassUID));
+            SOPInstanceUID = DicomUID.Parse(File.Dataset.GetString(DicomTag.SOPInstanceUID));
         }
 
         /// <summary>A request received on the network; file is null when no dataset came with it.</summary>
-        internal DicomCStoreRequest(ushort messageID, DicomUID sopClassUID, DicomUID sopInstanceUID, DicomFile file)
+        internal DicomCStoreRequest(DicomUID sopClassUID, DicomUID sopInstanceUID, DicomFile file)
         {
-            MessageID = messageID;
             SOPClassUID = sopClassUID;
             SOPInstanceUID = sopInstanceUID;
             File = file;
         }
-
-        internal ushort MessageID { get; }
 
         public DicomUID SOPClassUID { get; }
 
@@ -65,11 +51,8 @@ namespace Dicom.Network
     {
         public DicomCStoreResponse(DicomCStoreRequest request, DicomStatus status)
         {
-            Request = request;
             Status = status;
         }
-
-        internal DicomCStoreRequest Request { get; }
 
         internal DicomStatus Status { get; }
     }

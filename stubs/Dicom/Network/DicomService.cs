@@ -143,33 +143,34 @@ namespace Dicom.Network
             switch (_command.GetSingleValueOrDefault(DicomTag.CommandField, (ushort)0))
             {
                 case CEchoRQ:
-                    var echoResponse = await ((IAsyncDicomCEchoProvider)this).OnCEchoRequestAsync(new DicomCEchoRequest(messageID));
+                    var echoResponse = await ((IAsyncDicomCEchoProvider)this).OnCEchoRequestAsync(new DicomCEchoRequest());
                     await SendResponseAsync(pc, CEchoRSP, messageID, sopClassUID, null, echoResponse.Status);
                     break;
                 case CStoreRQ:
                     var storeProvider = (IAsyncDicomCStoreProvider)this;
                     string sopInstanceUID = _command.GetString(DicomTag.AffectedSOPInstanceUID);
                     DicomFile file = null;
-                    TemporaryFile temporaryFile = null;
-                    try
+                    if (dataSet != null)
                     {
-                        if (dataSet != null)
+                        var temporaryFile = new TemporaryFile();
+                        try
                         {
                             dataSet.Position = 0;
-                            var dataset = DicomDatasetReader.Read(dataSet, pc.AcceptedTransferSyntax);
-                            temporaryFile = new TemporaryFile();
-                            new DicomFile(dataset).Save(temporaryFile.Name);
+                            new DicomFile(DicomDatasetReader.Read(dataSet, pc.AcceptedTransferSyntax)).Save(temporaryFile.Name);
                             file = DicomFile.Open(temporaryFile);
                         }
+                        catch (Exception e)
+                        {
+                            // The provider is shown the dataset as received; the file goes once it has seen it.
+                            _logger?.Log(LogLevel.Error, "The dataset of C-STORE request {0} could not be read: {1}", messageID, e.Message);
+                            File.WriteAllBytes(temporaryFile.Name, dataSet.ToArray());
+                            await storeProvider.OnCStoreRequestExceptionAsync(temporaryFile.Name, e);
+                            TemporaryFileRemover.Delete(temporaryFile);
+                            await SendResponseAsync(pc, CStoreRSP, messageID, sopClassUID, sopInstanceUID, DicomStatus.ProcessingFailure);
+                            break;
+                        }
                     }
-                    catch (Exception e)
-                    {
-                        _logger?.Log(LogLevel.Error, "The dataset of C-STORE request {0} could not be read: {1}", messageID, e.Message);
-                        await storeProvider.OnCStoreRequestExceptionAsync(temporaryFile?.Name, e);
-                        await SendResponseAsync(pc, CStoreRSP, messageID, sopClassUID, sopInstanceUID, DicomStatus.ProcessingFailure);
-                        break;
-                    }
-                    var request = new DicomCStoreRequest(messageID, DicomUID.Parse(sopClassUID), DicomUID.Parse(sopInstanceUID), file);
+                    var request = new DicomCStoreRequest(DicomUID.Parse(sopClassUID), DicomUID.Parse(sopInstanceUID), file);
                     var storeResponse = await storeProvider.OnCStoreRequestAsync(request);
                     await SendResponseAsync(pc, CStoreRSP, messageID, sopClassUID, sopInstanceUID, storeResponse.Status);
                     break;

@@ -10,7 +10,6 @@ using FentaTor.DicomAgent.Application.Extensions;
 using FentaTor.DicomAgent.Application.Scps.Dtos;
 using FentaTor.DicomAgent.Infrastructure;
 using FentaTor.DicomAgent.Infrastructure.Extensions;
-using FentaTor.DicomAgent.Infrastructure.Scp;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -65,7 +64,6 @@ namespace FentaTor.DicomAgent.Tests
             Services = services.BuildServiceProvider();
             using var scope = Services.CreateScope();
             scope.ServiceProvider.GetRequiredService<ScpServiceContext>().Database.Migrate();
-            Services.GetRequiredService<ICStoreScpMgr>().SetTemporaryDicomStorePath(Path.Combine(Root, "Temp"));
         }
 
         public async Task<ResponseInfo> SendAsync(IRequest<ResponseInfo> request)
