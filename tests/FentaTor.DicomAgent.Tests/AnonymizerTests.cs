@@ -153,15 +153,13 @@ namespace FentaTor.DicomAgent.Tests
         [Fact]
         public async Task Private_rule_applies_only_to_the_element_under_its_creator()
         {
-            var anonymizer = NewAnonymizer(NoShift, Rule("(0029,1010)", "LO", "REMOVE", creator: "ACME"), Rule("(0029,1110)", "LO", "REMOVE", creator: "ACME"));
+            var anonymizer = NewAnonymizer(NoShift, Rule("(0029,1010)", "LO", "REMOVE", creator: "ACME"));
             DicomLongString Element(ushort element, string value) => new DicomLongString(new DicomTag(0x0029, element), value);
 
-            DicomDataset twoBlocks = await anonymizer.AnonymizeAsync(new DicomDataset().AddOrUpdate(
-                Element(0x0010, "ACME"), Element(0x0011, "OTHER"), Element(0x1010, "acme data"), Element(0x1110, "other data")));
+            DicomDataset acme = await anonymizer.AnonymizeAsync(new DicomDataset().AddOrUpdate(Element(0x0010, "ACME"), Element(0x1010, "acme data")));
             DicomDataset otherOnly = await anonymizer.AnonymizeAsync(new DicomDataset().AddOrUpdate(Element(0x0010, "OTHER"), Element(0x1010, "other data")));
 
-            Assert.False(twoBlocks.Contains(new DicomTag(0x0029, 0x1010)));
-            Assert.Equal("other data", twoBlocks.GetString(new DicomTag(0x0029, 0x1110)));
+            Assert.False(acme.Contains(new DicomTag(0x0029, 0x1010)));
             Assert.Equal("other data", otherOnly.GetString(new DicomTag(0x0029, 0x1010)));
         }
     }

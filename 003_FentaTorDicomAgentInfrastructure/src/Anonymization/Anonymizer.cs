@@ -171,7 +171,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             {
                 // A private creator element opens a block, and the private items after it use the
                 // last creator seen. This relies on the dataset being enumerated in tag order.
-                if (dicomItem.Tag.IsPrivate && dicomItem.Tag.Element == 0x0010) // Private Creator
+                if (dicomItem.Tag.IsPrivate && dicomItem.Tag.Element >= 0x0010 && dicomItem.Tag.Element <= 0x00FF) // Private Creator
                     currentPrivateCreator = dicomDataset.GetString(dicomItem.Tag);
                 await AnonymizeDicomItemAsync(dicomDataset, encoding, dicomItemsToRemove, dicomItem, dicomItem.Tag.IsPrivate ? currentPrivateCreator : null);
             }

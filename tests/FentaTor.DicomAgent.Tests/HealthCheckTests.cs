@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using FentaTor.DicomAgent.Application.Scps.Commands;
+using FentaTor.DicomAgent.Application.Scps.Dtos;
+using FentaTor.DicomAgent.Application.Scps.Jobs;
+using FentaTor.DicomAgent.Domain.AggregatesModel.SCPServiceAggregate;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace FentaTor.DicomAgent.Tests
+{
+    /// <summary>
+    /// Job 17: the health check restarts services left running, pauses and reconnects them while
+    /// FentaTor is down, and switches them off when their credentials are refused.
+    /// </summary>
+    public class HealthCheckTests : IClassFixture<HealthCheckTests.Fixture>
+    {
+        public class Fixture : AgentFixture
+        {
+            public override IDictionary<string, string> Settings()
+            {
+                var settings = base.Settings();
+                settings["ScpHealthCheck:InitialMaxRetry"] = "0";
+                settings["ScpHealthCheck:InitialRetryDelay"] = "50";
+                settings["ScpHealthCheck:HealthCheckInterval"] = "300";
+                settings["ScpHealthCheck:ReconnectRetryDelay"] = "300";
+                return settings;
+            }
+        }
+
+        private readonly Fixture _agent;
+
+        public HealthCheckTests(Fixture agent)
+        {
+            _agent = agent;
+        }
+
+        private async Task<ScpServiceStatus> StatusAsync(Guid id)
+        {
+            using var scope = _agent.Services.CreateScope();
+            return (await scope.ServiceProvider.GetRequiredService<IScpServiceRepository>().GetAsync(id)).Status;
+        }
+
+        private async Task WaitForStatusAsync(Guid id, ScpServiceStatus status)
+        {
+            for (int i = 0; i < 200 && await StatusAsync(id) != status; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal(status, await StatusAsync(id));
+        }
+
+        private static bool PortAnswers(int port)
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public async Task Service_left_running_is_restarted_paused_while_FentaTor_is_down_and_switched_off_when_refused()
+        {
+            ScpServiceDto dto = _agent.NewServiceDto("checked");
+            Guid id = Guid.Parse(((ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = dto })).Dto).Id);
+            using (var scope = _agent.Services.CreateScope())
+            {
+                var repository = scope.ServiceProvider.GetRequiredService<IScpServiceRepository>();
+                (await repository.GetAsync(id)).Status = ScpServiceStatus.Running;
+                await repository.UnitOfWork.SaveEntitiesAsync();
+            }
+            await _agent.SendAsync(new StartAllScpServicesCommand());
+            Assert.Equal(ScpServiceStatus.CrashRecovery, await StatusAsync(id));
+
+            var healthCheck = ActivatorUtilities.CreateInstance<ScpHealthCheckBackgroundService>(_agent.Services);
+            await healthCheck.StartAsync(CancellationToken.None);
+            try
+            {
+                await WaitForStatusAsync(id, ScpServiceStatus.On);
+                Assert.True(PortAnswers(dto.Port));
+
+                await _agent.FentaTor.StopAsync();
+                await WaitForStatusAsync(id, ScpServiceStatus.Error);
+                Assert.False(PortAnswers(dto.Port));
+                await _agent.FentaTor.StartAsync();
+                await WaitForStatusAsync(id, ScpServiceStatus.On);
+                Assert.True(PortAnswers(dto.Port));
+
+                File.WriteAllText(_agent.FentaTor.CredentialsFilePath, "{\"id\":\"other\",\"secret\":\"other\"}");
+                await WaitForStatusAsync(id, ScpServiceStatus.Off);
+                Assert.False(PortAnswers(dto.Port));
+            }
+            finally
+            {
+                await healthCheck.StopAsync(CancellationToken.None);
+            }
+        }
+    }
+}

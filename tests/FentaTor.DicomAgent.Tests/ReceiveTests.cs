@@ -1,0 +1,129 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Dicom;
+using FentaTor.DicomAgent.Application.Scps.Commands;
+using FentaTor.DicomAgent.Application.Scps.Dtos;
+using Xunit;
+
+namespace FentaTor.DicomAgent.Tests
+{
+    /// <summary>
+    /// Jobs 14 and 15: services created and started through the handlers receive from Debian's
+    /// dcmtk over the network and from their watched folder.
+    /// </summary>
+    public class ReceiveTests : IClassFixture<AgentFixture>
+    {
+        private readonly AgentFixture _agent;
+
+        public ReceiveTests(AgentFixture agent)
+        {
+            _agent = agent;
+        }
+
+        public static string WriteDicomFile(string folder, string patientId, string sopInstanceUid)
+        {
+            var dataset = new DicomDataset();
+            dataset.AddOrUpdate(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
+            dataset.AddOrUpdate(DicomTag.SOPInstanceUID, sopInstanceUid);
+            dataset.AddOrUpdate(DicomTag.StudyInstanceUID, "1.2.826.0.1.3680043.2.1125.1");
+            dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, "1.2.826.0.1.3680043.2.1125.2");
+            dataset.AddOrUpdate(DicomTag.Modality, "OT");
+            dataset.AddOrUpdate(DicomTag.PatientID, patientId);
+            dataset.AddOrUpdate(DicomTag.PatientName, "Doe^John");
+            string path = Path.Combine(folder, sopInstanceUid + ".dcm");
+            new DicomFile(dataset).Save(path);
+            return path;
+        }
+
+        public static int Run(string program, string arguments)
+        {
+            using Process process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+
+        public static async Task WaitUntilAsync(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.True(condition());
+        }
+
+        private async Task<ScpServiceDto> StartAsync(ScpServiceDto dto)
+        {
+            var created = (ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = dto })).Dto;
+            Assert.Null((await _agent.SendAsync(new StartScpCommand { Id = Guid.Parse(created.Id) })).Error);
+            return created;
+        }
+
+        private string NewFolder(string root) => Directory.CreateDirectory(Path.Combine(_agent.RootFolder(root), Guid.NewGuid().ToString("N"))).FullName;
+
+        private static string[] DicomFilesUnder(string folder) => Directory.GetFiles(folder, "*.dcm", SearchOption.AllDirectories);
+
+        [Fact]
+        public async Task Network_service_echoes_stores_anonymizes_and_uploads_and_rejects_another_called_AE_title()
+        {
+            string rules = Path.Combine(_agent.RootFolder("AnonymizationConfiguration"), "network.xml");
+            File.WriteAllText(rules, "<AnonymizationConfiguration><GlobalDateTimeShift>+00000000000</GlobalDateTimeShift>"
+                + "<Element Name=\"Patient ID\" Tag=\"(0010,0020)\" Vr=\"LO\" Rule=\"GENERATEPATIENT\" Value=\"NET[000]\" />"
+                + "<Element Name=\"Patient's Name\" Tag=\"(0010,0010)\" Vr=\"PN\" Rule=\"COPYPATIENTID\" /></AnonymizationConfiguration>");
+            ScpServiceDto dto = _agent.NewServiceDto("network");
+            dto.EnableAnonymization = true;
+            dto.AnonymizationConfigurationPath = rules;
+            dto.EnableLocalStorageOriginal = true;
+            dto.LocalStoragePathOriginal = NewFolder("OriginalDicomLocalStorage");
+            dto.EnableLocalStorageAnonymized = true;
+            dto.LocalStoragePathAnonymized = NewFolder("AnonymizedDicomLocalStorage");
+            await StartAsync(dto);
+            string sent = Directory.CreateDirectory(Path.Combine(_agent.Root, "sent")).FullName;
+            string first = WriteDicomFile(sent, "P1", "1.2.826.0.1.3680043.2.1125.11");
+            string second = WriteDicomFile(sent, "P1", "1.2.826.0.1.3680043.2.1125.12");
+
+            Assert.Equal(0, Run("echoscu", $"-aec {dto.AeTitle} 127.0.0.1 {dto.Port}"));
+            Assert.NotEqual(0, Run("echoscu", $"-aec OTHER 127.0.0.1 {dto.Port}"));
+            Assert.Equal(0, Run("storescu", $"-aec {dto.AeTitle} 127.0.0.1 {dto.Port} {first} {second}"));
+
+            string uploads = Path.Combine(_agent.FentaTor.StorageFolder, _agent.FentaTor.WorkspaceId);
+            await WaitUntilAsync(() => Directory.Exists(uploads) && Directory.GetFiles(uploads).Length == 2 && DicomFilesUnder(dto.LocalStoragePathAnonymized).Length == 2);
+            Assert.True(File.Exists(Path.Combine(dto.LocalStoragePathOriginal, "P1_Doe^John", "1.2.826.0.1.3680043.2.1125.1", "OT.1.2.826.0.1.3680043.2.1125.11.dcm")));
+            Assert.Equal(2, DicomFilesUnder(dto.LocalStoragePathOriginal).Length);
+            foreach (string file in DicomFilesUnder(dto.LocalStoragePathAnonymized).Concat(Directory.GetFiles(uploads)))
+            {
+                DicomDataset anonymized = DicomFile.Open(file).Dataset;
+                Assert.Equal("NET000", anonymized.GetString(DicomTag.PatientID));
+                Assert.Equal("NET000", anonymized.GetString(DicomTag.PatientName));
+                Assert.Equal("YES", anonymized.GetString(DicomTag.PatientIdentityRemoved));
+            }
+        }
+
+        [Fact]
+        public async Task Watched_folder_files_are_stored_then_deleted_and_other_files_stay()
+        {
+            ScpServiceDto dto = _agent.NewServiceDto("watcher");
+            dto.EnableTcpIp = false;
+            dto.EnableCloudStorage = false;
+            dto.EnableFolderWatching = true;
+            dto.WatchedFolderPath = NewFolder("Watched");
+            dto.EnableLocalStorageOriginal = true;
+            dto.LocalStoragePathOriginal = NewFolder("OriginalDicomLocalStorage");
+            await StartAsync(dto);
+
+            string staging = Directory.CreateDirectory(Path.Combine(_agent.Root, "staging")).FullName;
+            string notDicom = Path.Combine(dto.WatchedFolderPath, "notes.txt");
+            File.WriteAllText(notDicom, "not DICOM");
+            foreach (string file in new[] { WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.21"), WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.22") })
+            {
+                File.Copy(file, Path.Combine(dto.WatchedFolderPath, Path.GetFileName(file)));
+            }
+
+            await WaitUntilAsync(() => DicomFilesUnder(dto.WatchedFolderPath).Length == 0);
+            Assert.Equal(2, DicomFilesUnder(dto.LocalStoragePathOriginal).Length);
+            Assert.True(File.Exists(notDicom));
+        }
+    }
+}
