@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using FentaTor.DicomAgent.Application.Scps.Commands;
@@ -54,19 +53,6 @@ namespace FentaTor.DicomAgent.Tests
             Assert.Equal(status, await StatusAsync(id));
         }
 
-        private static bool PortAnswers(int port)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
         [Fact]
         public async Task Service_left_running_is_restarted_paused_while_FentaTor_is_down_and_switched_off_when_refused()
         {
@@ -86,18 +72,18 @@ namespace FentaTor.DicomAgent.Tests
             try
             {
                 await WaitForStatusAsync(id, ScpServiceStatus.On);
-                Assert.True(PortAnswers(dto.Port));
+                Assert.True(AgentFixture.PortAnswers(dto.Port));
 
                 await _agent.FentaTor.StopAsync();
                 await WaitForStatusAsync(id, ScpServiceStatus.Error);
-                Assert.False(PortAnswers(dto.Port));
+                Assert.False(AgentFixture.PortAnswers(dto.Port));
                 await _agent.FentaTor.StartAsync();
                 await WaitForStatusAsync(id, ScpServiceStatus.On);
-                Assert.True(PortAnswers(dto.Port));
+                Assert.True(AgentFixture.PortAnswers(dto.Port));
 
                 File.WriteAllText(_agent.FentaTor.CredentialsFilePath, "{\"id\":\"other\",\"secret\":\"other\"}");
                 await WaitForStatusAsync(id, ScpServiceStatus.Off);
-                Assert.False(PortAnswers(dto.Port));
+                Assert.False(AgentFixture.PortAnswers(dto.Port));
             }
             finally
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using FentaTor.DicomAgent.Application.Common;
 using FentaTor.DicomAgent.Application.Scps.Commands;
@@ -32,19 +31,6 @@ namespace FentaTor.DicomAgent.Tests
             return (ScpServiceDto)response.Dto;
         }
 
-        private static bool PortAnswers(int port)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
         [Fact]
         public async Task Created_service_is_stopped_and_can_be_got_and_listed()
         {
@@ -67,13 +53,13 @@ namespace FentaTor.DicomAgent.Tests
             Guid id = Guid.Parse((await CreateAsync(dto)).Id);
 
             Assert.Null((await _agent.SendAsync(new StartScpCommand { Id = id })).Error);
-            Assert.True(PortAnswers(dto.Port));
+            Assert.True(AgentFixture.PortAnswers(dto.Port));
             dto.Name = "renamed";
             Assert.Equal(ScpServiceExceptionCode.NotAllowedOp, (await _agent.SendAsync(new UpdateScpCommand { Id = id, ScpServiceDto = dto })).Error.ErrorCode);
             Assert.Equal(ScpServiceExceptionCode.ScpStillRunning, (await _agent.SendAsync(new DeleteScpCommand { Id = id })).Error.ErrorCode);
 
             Assert.Null((await _agent.SendAsync(new StopScpCommand { Id = id })).Error);
-            Assert.False(PortAnswers(dto.Port));
+            Assert.False(AgentFixture.PortAnswers(dto.Port));
             ResponseInfo updated = await _agent.SendAsync(new UpdateScpCommand { Id = id, ScpServiceDto = dto });
             Assert.Equal("renamed", ((ScpServiceDto)updated.Dto).Name);
             Assert.Null((await _agent.SendAsync(new DeleteScpCommand { Id = id })).Error);

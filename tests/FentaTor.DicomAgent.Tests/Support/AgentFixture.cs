@@ -96,6 +96,19 @@ namespace FentaTor.DicomAgent.Tests
             return port;
         }
 
+        public static bool PortAnswers(int port)
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public async Task DisposeAsync()
         {
             await Services.DisposeAsync();
