@@ -23,7 +23,7 @@ namespace FentaTor.DicomAgent.Tests
             _agent = agent;
         }
 
-        public static string WriteDicomFile(string folder, string patientId, string sopInstanceUid)
+        private static string WriteDicomFile(string folder, string patientId, string sopInstanceUid)
         {
             var dataset = new DicomDataset();
             dataset.AddOrUpdate(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
@@ -38,14 +38,14 @@ namespace FentaTor.DicomAgent.Tests
             return path;
         }
 
-        public static int Run(string program, string arguments)
+        private static int Run(string program, string arguments)
         {
             using Process process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
             process.WaitForExit();
             return process.ExitCode;
         }
 
-        public static async Task WaitUntilAsync(Func<bool> condition)
+        private static async Task WaitUntilAsync(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
             {
