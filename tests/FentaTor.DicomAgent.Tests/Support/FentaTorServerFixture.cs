@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -23,10 +21,7 @@ namespace FentaTor.DicomAgent.Tests
             Directory.CreateDirectory(Folder);
             CredentialsFilePath = Path.Combine(Folder, "credentials.json");
             File.WriteAllText(CredentialsFilePath, $"{{\"id\":\"{ClientId}\",\"secret\":\"{ClientSecret}\"}}");
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-            listener.Stop();
+            BaseUrl = $"http://127.0.0.1:{AgentFixture.FreePort()}";
         }
 
         public string Folder { get; }
