@@ -63,12 +63,11 @@ namespace FentaTor.DicomAgent.Tests
                 Rule("(0008,0080)", "LO", "FIXED", "HOSPITAL"),
                 Rule("(0008,0081)", "ST", "REMOVE"),
                 Rule("(0008,0020)", "DA", "SHIFT"));
-            var item = new DicomDataset().AddOrUpdate(new DicomLongString(InstitutionName, "Clinic"));
-            var original = Patient("P0").AddOrUpdate(
-                new DicomLongString(InstitutionName, "Clinic"),
-                new DicomShortText(InstitutionAddress, "Main Street 1"),
-                new DicomDate(StudyDate, "20200101"),
-                new DicomSequence(new DicomTag(0x0008, 0x1110), item));
+            var item = new DicomDataset().AddOrUpdate(DicomVR.LO, InstitutionName, "Clinic");
+            var original = Patient("P0")
+                .AddOrUpdate(DicomVR.LO, InstitutionName, "Clinic")
+                .AddOrUpdate(DicomVR.ST, InstitutionAddress, "Main Street 1")
+                .AddOrUpdate(new DicomDate(StudyDate, "20200101"), new DicomSequence(new DicomTag(0x0008, 0x1110), item));
 
             DicomDataset result = await anonymizer.AnonymizeAsync(original);
 
@@ -154,12 +153,15 @@ namespace FentaTor.DicomAgent.Tests
         public async Task Private_rule_applies_only_to_the_element_under_its_creator()
         {
             var anonymizer = NewAnonymizer(NoShift, Rule("(0029,1010)", "LO", "REMOVE", creator: "ACME"));
-            DicomLongString Element(ushort element, string value) => new DicomLongString(new DicomTag(0x0029, element), value);
+            DicomDataset Private(params (ushort Element, string Value)[] elements) =>
+                elements.Aggregate(new DicomDataset(), (dataset, e) => dataset.AddOrUpdate(DicomVR.LO, new DicomTag(0x0029, e.Element), e.Value));
 
-            DicomDataset acme = await anonymizer.AnonymizeAsync(new DicomDataset().AddOrUpdate(Element(0x0010, "ACME"), Element(0x1010, "acme data")));
-            DicomDataset otherOnly = await anonymizer.AnonymizeAsync(new DicomDataset().AddOrUpdate(Element(0x0010, "OTHER"), Element(0x1010, "other data")));
+            // Two blocks in one group: (0029,10xx) belongs to ACME at (0029,0010), (0029,11xx) to OTHER at (0029,0011).
+            DicomDataset twoCreators = await anonymizer.AnonymizeAsync(Private((0x0010, "ACME"), (0x0011, "OTHER"), (0x1010, "acme data"), (0x1110, "other data")));
+            DicomDataset otherOnly = await anonymizer.AnonymizeAsync(Private((0x0010, "OTHER"), (0x1010, "other data")));
 
-            Assert.False(acme.Contains(new DicomTag(0x0029, 0x1010)));
+            Assert.False(twoCreators.Contains(new DicomTag(0x0029, 0x1010)));
+            Assert.Equal("other data", twoCreators.GetString(new DicomTag(0x0029, 0x1110)));
             Assert.Equal("other data", otherOnly.GetString(new DicomTag(0x0029, 0x1010)));
         }
     }

@@ -164,19 +164,17 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             // Patient rules run first at every level, including nested sequence items, that
             // contain Patient ID or Patient Name.
             await ApplyPatientIdAndNameRulesAsync(dicomDataset, encoding);
-            string currentPrivateCreator = null;
             // The loop runs over a snapshot because the rules replace items in the dataset while
             // it is enumerated.
             foreach (DicomItem dicomItem in dicomDataset.ToArray())
             {
-                // A private creator element opens a block, and the private items after it use the
-                // last creator seen. This relies on the dataset being enumerated in tag order.
-                if (dicomItem.Tag.IsPrivate && dicomItem.Tag.Element >= 0x0010 && dicomItem.Tag.Element <= 0x00FF) // Private Creator
-                    currentPrivateCreator = dicomDataset.GetString(dicomItem.Tag);
-                await AnonymizeDicomItemAsync(dicomDataset, encoding, dicomItemsToRemove, dicomItem, dicomItem.Tag.IsPrivate ? currentPrivateCreator : null);
+                // A private element (gggg,xxyy) belongs to the creator in (gggg,00xx) that reserves its block.
+                DicomTag privateCreatorTag = new DicomTag(dicomItem.Tag.Group, (ushort)(dicomItem.Tag.Element >> 8));
+                string privateCreator = dicomItem.Tag.IsPrivate ? dicomDataset.GetString(privateCreatorTag) : null;
+                await AnonymizeDicomItemAsync(dicomDataset, encoding, dicomItemsToRemove, dicomItem, privateCreator);
             }
             // Removal is deferred until every item has been visited, so the snapshot and the
-            // private creator tracking see the full dataset.
+            // private creator lookups see the full dataset.
             dicomDataset.Remove(dicomItem => dicomItemsToRemove.Contains(dicomItem));
             // Recursive process
             foreach (DicomItem dicomItem in dicomDataset.ToArray())
