@@ -1,7 +1,10 @@
-// Stand-in for fo-dicom 4: DicomTag and the small tag dictionary the agent and the file reader need.
+// Stand-in for fo-dicom 4: DicomTag, the small tag dictionary the agent and the file reader need, and
+// for every other tag the DICOM data dictionary that Debian's dcmtk installs as text.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 
 namespace Dicom
 {
@@ -9,18 +12,16 @@ namespace Dicom
     {
         private static readonly Dictionary<DicomTag, DicomDictionaryEntry> Dictionary = new Dictionary<DicomTag, DicomDictionaryEntry>();
 
-        public static readonly DicomTag CommandGroupLength = Known(0x0000, 0x0000, "Command Group Length", "UL");
+        private static readonly Lazy<Dictionary<DicomTag, DicomDictionaryEntry>> DataDictionary = new Lazy<Dictionary<DicomTag, DicomDictionaryEntry>>(LoadDataDictionary);
+
         public static readonly DicomTag AffectedSOPClassUID = Known(0x0000, 0x0002, "Affected SOP Class UID", "UI");
         public static readonly DicomTag CommandField = Known(0x0000, 0x0100, "Command Field", "US");
         public static readonly DicomTag MessageID = Known(0x0000, 0x0110, "Message ID", "US");
         public static readonly DicomTag MessageIDBeingRespondedTo = Known(0x0000, 0x0120, "Message ID Being Responded To", "US");
-        public static readonly DicomTag Priority = Known(0x0000, 0x0700, "Priority", "US");
         public static readonly DicomTag CommandDataSetType = Known(0x0000, 0x0800, "Command Data Set Type", "US");
         public static readonly DicomTag Status = Known(0x0000, 0x0900, "Status", "US");
         public static readonly DicomTag ErrorComment = Known(0x0000, 0x0902, "Error Comment", "LO");
         public static readonly DicomTag AffectedSOPInstanceUID = Known(0x0000, 0x1000, "Affected SOP Instance UID", "UI");
-        public static readonly DicomTag MoveOriginatorApplicationEntityTitle = Known(0x0000, 0x1030, "Move Originator Application Entity Title", "AE");
-        public static readonly DicomTag MoveOriginatorMessageID = Known(0x0000, 0x1031, "Move Originator Message ID", "US");
         public static readonly DicomTag FileMetaInformationGroupLength = Known(0x0002, 0x0000, "File Meta Information Group Length", "UL");
         public static readonly DicomTag FileMetaInformationVersion = Known(0x0002, 0x0001, "File Meta Information Version", "OB");
         public static readonly DicomTag MediaStorageSOPClassUID = Known(0x0002, 0x0002, "Media Storage SOP Class UID", "UI");
@@ -28,7 +29,6 @@ namespace Dicom
         public static readonly DicomTag TransferSyntaxUID = Known(0x0002, 0x0010, "Transfer Syntax UID", "UI");
         public static readonly DicomTag ImplementationClassUID = Known(0x0002, 0x0012, "Implementation Class UID", "UI");
         public static readonly DicomTag ImplementationVersionName = Known(0x0002, 0x0013, "Implementation Version Name", "SH");
-        public static readonly DicomTag SourceApplicationEntityTitle = Known(0x0002, 0x0016, "Source Application Entity Title", "AE");
         public static readonly DicomTag SpecificCharacterSet = Known(0x0008, 0x0005, "Specific Character Set", "CS");
         public static readonly DicomTag SOPClassUID = Known(0x0008, 0x0016, "SOP Class UID", "UI");
         public static readonly DicomTag SOPInstanceUID = Known(0x0008, 0x0018, "SOP Instance UID", "UI");
@@ -57,14 +57,14 @@ namespace Dicom
         public bool IsPrivate => (Group & 1) == 1;
 
         /// <summary>
-        /// The dictionary entry, or a placeholder ("Group Length", "Private Creator" or "Unknown")
-        /// whose VR is null (UL and LO for the first two) for a tag outside the small dictionary.
+        /// The entry of the small dictionary or else of the data dictionary file, or a placeholder
+        /// ("Group Length", "Private Creator" or "Unknown") whose VR is null (UL and LO for the first two).
         /// </summary>
         public DicomDictionaryEntry DictionaryEntry
         {
             get
             {
-                if (Dictionary.TryGetValue(this, out DicomDictionaryEntry entry))
+                if (Dictionary.TryGetValue(this, out DicomDictionaryEntry entry) || DataDictionary.Value.TryGetValue(this, out entry))
                     return entry;
                 if (Element == 0)
                     return new DicomDictionaryEntry("Group Length", DicomVR.UL);
@@ -100,6 +100,27 @@ namespace Dicom
         public static bool operator ==(DicomTag a, DicomTag b) => a is null ? b is null : a.Equals(b);
 
         public static bool operator !=(DicomTag a, DicomTag b) => !(a == b);
+
+        /// <summary>
+        /// Reads dcmtk's dicom.dic (from DCMDICTPATH when set, else under /usr/share/libdcmtk*/): lines
+        /// "(gggg,eeee)&lt;TAB&gt;VR&lt;TAB&gt;Keyword...". Tag ranges and VRs outside DICOM's are skipped;
+        /// without the file the dictionary is empty.
+        /// </summary>
+        private static Dictionary<DicomTag, DicomDictionaryEntry> LoadDataDictionary()
+        {
+            var entries = new Dictionary<DicomTag, DicomDictionaryEntry>();
+            string paths = Environment.GetEnvironmentVariable("DCMDICTPATH");
+            IEnumerable<string> files = string.IsNullOrEmpty(paths)
+                ? (Directory.Exists("/usr/share") ? Directory.GetDirectories("/usr/share", "libdcmtk*").Select(d => Path.Combine(d, "dicom.dic")) : Enumerable.Empty<string>())
+                : paths.Split(Path.PathSeparator);
+            foreach (string line in files.Where(File.Exists).SelectMany(File.ReadLines))
+            {
+                string[] fields = line.Split('\t');
+                if (fields.Length >= 3 && fields[0].Length == 11 && fields[0].IndexOfAny(new[] { 'x', '-' }) < 0 && !line.StartsWith('#') && DicomVR.TryParse(fields[1], out DicomVR vr))
+                    entries[Parse(fields[0])] = new DicomDictionaryEntry(fields[2], vr);
+            }
+            return entries;
+        }
 
         private static DicomTag Known(ushort group, ushort element, string name, string vr)
         {

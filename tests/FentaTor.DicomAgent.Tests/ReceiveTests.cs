@@ -16,6 +16,8 @@ namespace FentaTor.DicomAgent.Tests
     /// </summary>
     public class ReceiveTests : IClassFixture<AgentFixture>
     {
+        private static readonly DicomTag InstitutionName = new DicomTag(0x0008, 0x0080);
+
         private readonly AgentFixture _agent;
 
         public ReceiveTests(AgentFixture agent)
@@ -33,6 +35,7 @@ namespace FentaTor.DicomAgent.Tests
             dataset.AddOrUpdate(DicomTag.Modality, "OT");
             dataset.AddOrUpdate(DicomTag.PatientID, patientId);
             dataset.AddOrUpdate(DicomTag.PatientName, "Doe^John");
+            dataset.AddOrUpdate(DicomVR.LO, InstitutionName, "Clinic");
             string path = Path.Combine(folder, sopInstanceUid + ".dcm");
             new DicomFile(dataset).Save(path);
             return path;
@@ -71,7 +74,8 @@ namespace FentaTor.DicomAgent.Tests
             string rules = Path.Combine(_agent.RootFolder("AnonymizationConfiguration"), "network.xml");
             File.WriteAllText(rules, "<AnonymizationConfiguration><GlobalDateTimeShift>+00000000000</GlobalDateTimeShift>"
                 + "<Element Name=\"Patient ID\" Tag=\"(0010,0020)\" Vr=\"LO\" Rule=\"GENERATEPATIENT\" Value=\"NET[000]\" />"
-                + "<Element Name=\"Patient's Name\" Tag=\"(0010,0010)\" Vr=\"PN\" Rule=\"COPYPATIENTID\" /></AnonymizationConfiguration>");
+                + "<Element Name=\"Patient's Name\" Tag=\"(0010,0010)\" Vr=\"PN\" Rule=\"COPYPATIENTID\" />"
+                + "<Element Name=\"Institution Name\" Tag=\"(0008,0080)\" Vr=\"LO\" Rule=\"FIXED\" Value=\"ANONYMOUS\" /></AnonymizationConfiguration>");
             ScpServiceDto dto = _agent.NewServiceDto("network");
             dto.EnableAnonymization = true;
             dto.AnonymizationConfigurationPath = rules;
@@ -86,7 +90,9 @@ namespace FentaTor.DicomAgent.Tests
 
             Assert.Equal(0, Run("echoscu", $"-aec {dto.AeTitle} 127.0.0.1 {dto.Port}"));
             Assert.NotEqual(0, Run("echoscu", $"-aec OTHER 127.0.0.1 {dto.Port}"));
-            Assert.Equal(0, Run("storescu", $"-aec {dto.AeTitle} 127.0.0.1 {dto.Port} {first} {second}"));
+            // The first goes in Implicit VR Little Endian, whose VRs come from the data dictionary.
+            Assert.Equal(0, Run("storescu", $"-xi -aec {dto.AeTitle} 127.0.0.1 {dto.Port} {first}"));
+            Assert.Equal(0, Run("storescu", $"-aec {dto.AeTitle} 127.0.0.1 {dto.Port} {second}"));
 
             string uploads = Path.Combine(_agent.FentaTor.StorageFolder, _agent.FentaTor.WorkspaceId);
             await WaitUntilAsync(() => Directory.Exists(uploads) && Directory.GetFiles(uploads).Length == 2 && DicomFilesUnder(dto.LocalStoragePathAnonymized).Length == 2);
@@ -98,6 +104,7 @@ namespace FentaTor.DicomAgent.Tests
                 Assert.Equal("NET000", anonymized.GetString(DicomTag.PatientID));
                 Assert.Equal("NET000", anonymized.GetString(DicomTag.PatientName));
                 Assert.Equal("YES", anonymized.GetString(DicomTag.PatientIdentityRemoved));
+                Assert.Equal("ANONYMOUS", anonymized.GetString(InstitutionName));
             }
         }
 

@@ -167,6 +167,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
                     {
                         await SaveToFentaTorCloudStorageAsync(_configuration.FentaTorApiWrapper, requestInfo, path);
                     }
+                    TemporaryFileRemover.Delete(new FileReference(path));
                 }
                 catch (Exception exception)
                 {

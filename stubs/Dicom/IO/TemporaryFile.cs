@@ -1,7 +1,8 @@
 // Stand-in for fo-dicom 4: temporary files (Dicom.IO).
 // new TemporaryFile() creates a new empty file with a unique name in StoragePath; it is an
-// IFileReference whose IsTempFile is true, so DicomFile.Open(temporaryFile) reads it back and
-// CloseDicomDataset (TemporaryFileRemover.Delete) removes it when done.
+// IFileReference whose IsTempFile is true, so DicomFile.Open(temporaryFile) reads it back. It is
+// deleted by CloseDicomDataset (TemporaryFileRemover.Delete), or at the latest once nothing refers
+// to it any more.
 using System.IO;
 
 namespace Dicom.IO
@@ -25,22 +26,15 @@ namespace Dicom.IO
             }
         }
 
+        ~TemporaryFile() => TemporaryFileRemover.Delete(this);
+
         public override bool IsTempFile => true;
 
         private static string CreateFile()
         {
-            while (true)
-            {
-                string path = Path.Combine(StoragePath, Path.GetRandomFileName());
-                try
-                {
-                    new FileStream(path, FileMode.CreateNew).Dispose();
-                    return path;
-                }
-                catch (IOException) when (File.Exists(path))
-                {
-                }
-            }
+            string path = Path.Combine(StoragePath, Path.GetRandomFileName());
+            new FileStream(path, FileMode.CreateNew).Dispose();
+            return path;
         }
     }
 }

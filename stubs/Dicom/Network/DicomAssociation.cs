@@ -125,10 +125,10 @@ namespace Dicom.Network
 
         internal byte Result { get; private set; } = AbstractSyntaxNotSupported;
 
-        /// <summary>Accepts the first of the given transfer syntaxes that the peer proposed.</summary>
+        /// <summary>Accepts the first of the given transfer syntaxes that the peer proposed and that can be read.</summary>
         public void AcceptTransferSyntaxes(params DicomTransferSyntax[] acceptedTransferSyntaxes)
         {
-            AcceptedTransferSyntax = Array.Find(acceptedTransferSyntaxes, ProposedTransferSyntaxes.Contains);
+            AcceptedTransferSyntax = Array.Find(acceptedTransferSyntaxes, s => s.IsSupported && ProposedTransferSyntaxes.Contains(s));
             Result = AcceptedTransferSyntax != null ? Acceptance : TransferSyntaxesNotSupported;
         }
     }

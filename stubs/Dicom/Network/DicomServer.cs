@@ -18,7 +18,7 @@ namespace Dicom.Network
 
     public static class DicomServer
     {
-        /// <summary>Listens on ipAddress ("localhost": the IPv4 loopback) and port; each connection gets a new T with UserState set.</summary>
+        /// <summary>Listens on ipAddress (all interfaces when it is a name such as "localhost", not an IP address) and port; each connection gets a new T with UserState set.</summary>
         public static IDicomServer Create<T>(string ipAddress, int port, Logger logger = null, object userState = null)
             where T : DicomService, IDicomServiceProvider
         {
@@ -39,7 +39,7 @@ namespace Dicom.Network
                 _userState = userState;
                 try
                 {
-                    _listener = new TcpListener(ipAddress == "localhost" ? IPAddress.Loopback : IPAddress.Parse(ipAddress), port);
+                    _listener = new TcpListener(IPAddress.TryParse(ipAddress, out IPAddress address) ? address : IPAddress.Any, port);
                     _listener.Start();
                     _ = AcceptAsync();
                 }
