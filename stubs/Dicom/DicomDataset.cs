@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -100,18 +99,11 @@ namespace Dicom
             if (vr == DicomVR.SQ)
                 item = new DicomSequence(tag, values.Cast<DicomDataset>().ToArray());
             else if (vr.IsString)
-                item = DicomElementFactory.Create(vr, tag, encoding, DicomStringElement.Encode(vr, encoding, values.Select(v => ToText(vr, v)).ToArray()));
+                item = DicomElementFactory.Create(vr, tag, encoding, DicomStringElement.Encode(vr, encoding, values.Select(v => v?.ToString()).ToArray()));
             else
                 item = DicomElementFactory.Create(vr, tag, encoding, DicomValueElement.Encode(vr, values));
             _items[tag] = item;
             return this;
-        }
-
-        private static string ToText(DicomVR vr, object value)
-        {
-            if (value is DateTime dateTime)
-                return dateTime.ToString(vr == DicomVR.DA ? "yyyyMMdd" : vr == DicomVR.TM ? "HHmmss.ffffff" : "yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture);
-            return value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value?.ToString();
         }
     }
 }

@@ -133,21 +133,18 @@ namespace Dicom
 
     public sealed class DicomApplicationEntity : DicomStringElement
     {
-        public DicomApplicationEntity(DicomTag tag, params string[] values) : base(tag, DicomVR.AE, null, values) { }
         public DicomApplicationEntity(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.AE;
     }
 
     public sealed class DicomAgeString : DicomStringElement
     {
-        public DicomAgeString(DicomTag tag, params string[] values) : base(tag, DicomVR.AS, null, values) { }
         public DicomAgeString(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.AS;
     }
 
     public sealed class DicomCodeString : DicomStringElement
     {
-        public DicomCodeString(DicomTag tag, params string[] values) : base(tag, DicomVR.CS, null, values) { }
         public DicomCodeString(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.CS;
     }
@@ -163,7 +160,6 @@ namespace Dicom
 
     public sealed class DicomDecimalString : DicomStringElement
     {
-        public DicomDecimalString(DicomTag tag, params string[] values) : base(tag, DicomVR.DS, null, values) { }
         public DicomDecimalString(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.DS;
     }
@@ -178,42 +174,36 @@ namespace Dicom
 
     public sealed class DicomIntegerString : DicomStringElement
     {
-        public DicomIntegerString(DicomTag tag, params string[] values) : base(tag, DicomVR.IS, null, values) { }
         public DicomIntegerString(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.IS;
     }
 
     public sealed class DicomLongString : DicomStringElement
     {
-        public DicomLongString(DicomTag tag, params string[] values) : base(tag, DicomVR.LO, null, values) { }
         public DicomLongString(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.LO;
     }
 
     public sealed class DicomLongText : DicomStringElement
     {
-        public DicomLongText(DicomTag tag, params string[] values) : base(tag, DicomVR.LT, null, values) { }
         public DicomLongText(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.LT;
     }
 
     public sealed class DicomPersonName : DicomStringElement
     {
-        public DicomPersonName(DicomTag tag, params string[] values) : base(tag, DicomVR.PN, null, values) { }
         public DicomPersonName(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.PN;
     }
 
     public sealed class DicomShortString : DicomStringElement
     {
-        public DicomShortString(DicomTag tag, params string[] values) : base(tag, DicomVR.SH, null, values) { }
         public DicomShortString(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.SH;
     }
 
     public sealed class DicomShortText : DicomStringElement
     {
-        public DicomShortText(DicomTag tag, params string[] values) : base(tag, DicomVR.ST, null, values) { }
         public DicomShortText(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.ST;
     }
@@ -228,7 +218,6 @@ namespace Dicom
 
     public sealed class DicomUnlimitedCharacters : DicomStringElement
     {
-        public DicomUnlimitedCharacters(DicomTag tag, params string[] values) : base(tag, DicomVR.UC, null, values) { }
         public DicomUnlimitedCharacters(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.UC;
     }
@@ -242,21 +231,20 @@ namespace Dicom
 
     public sealed class DicomUniversalResource : DicomStringElement
     {
-        public DicomUniversalResource(DicomTag tag, params string[] values) : base(tag, DicomVR.UR, null, values) { }
         public DicomUniversalResource(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.UR;
     }
 
     public sealed class DicomUnlimitedText : DicomStringElement
     {
-        public DicomUnlimitedText(DicomTag tag, params string[] values) : base(tag, DicomVR.UT, null, values) { }
         public DicomUnlimitedText(DicomTag tag, Encoding encoding, IByteBuffer data) : base(tag, encoding, data) { }
         public override DicomVR ValueRepresentation => DicomVR.UT;
     }
 
     /// <summary>
     /// An element whose value is little endian binary numbers (or tags for AT). Each kind has exactly one
-    /// (DicomTag, IByteBuffer) constructor.
+    /// (DicomTag, IByteBuffer) constructor; values are encoded only for the VRs the stand-in writes
+    /// itself (UL, US, OB).
     /// </summary>
     public abstract class DicomValueElement : DicomElement
     {
@@ -298,15 +286,8 @@ namespace Dicom
                 object v = values[i];
                 switch (vr.Code)
                 {
-                    case "AT": var t = (DicomTag)v; BinaryPrimitives.WriteUInt16LittleEndian(b, t.Group); BinaryPrimitives.WriteUInt16LittleEndian(b.Slice(2), t.Element); break;
-                    case "FD": case "OD": BinaryPrimitives.WriteDoubleLittleEndian(b, To<double>(v)); break;
-                    case "FL": case "OF": BinaryPrimitives.WriteSingleLittleEndian(b, To<float>(v)); break;
-                    case "OL": case "UL": BinaryPrimitives.WriteUInt32LittleEndian(b, To<uint>(v)); break;
-                    case "OV": case "UV": BinaryPrimitives.WriteUInt64LittleEndian(b, To<ulong>(v)); break;
-                    case "OW": case "US": BinaryPrimitives.WriteUInt16LittleEndian(b, To<ushort>(v)); break;
-                    case "SL": BinaryPrimitives.WriteInt32LittleEndian(b, To<int>(v)); break;
-                    case "SS": BinaryPrimitives.WriteInt16LittleEndian(b, To<short>(v)); break;
-                    case "SV": BinaryPrimitives.WriteInt64LittleEndian(b, To<long>(v)); break;
+                    case "UL": BinaryPrimitives.WriteUInt32LittleEndian(b, To<uint>(v)); break;
+                    case "US": BinaryPrimitives.WriteUInt16LittleEndian(b, To<ushort>(v)); break;
                     default: b[0] = To<byte>(v); break;
                 }
             }

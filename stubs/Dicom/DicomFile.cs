@@ -14,13 +14,9 @@ namespace Dicom
         public DicomFile(DicomDataset dataset)
         {
             Dataset = dataset ?? throw new ArgumentNullException(nameof(dataset));
-            FileMetaInfo = new DicomDataset();
         }
 
         public DicomDataset Dataset { get; }
-
-        /// <summary>The file meta information (group 0002): as read, or as last saved.</summary>
-        public DicomDataset FileMetaInfo { get; private set; }
 
         /// <summary>The file read from, or null for a file built from a dataset.</summary>
         public IFileReference File { get; private set; }
@@ -47,7 +43,7 @@ namespace Dicom
                 syntax.ThrowIfNotSupported();
                 DicomDataset dataset = reader.ReadDataset(syntax.IsExplicitVR, DicomDatasetReader.UndefinedLength, DicomEncoding.Default, false);
                 dataset.InternalTransferSyntax = syntax;
-                return new DicomFile(dataset) { FileMetaInfo = meta, File = file };
+                return new DicomFile(dataset) { File = file };
             }
         }
 
@@ -76,7 +72,6 @@ namespace Dicom
             DicomDatasetWriter.Write(stream, new DicomDataset().AddOrUpdate(meta.GetDicomItem<DicomElement>(DicomTag.FileMetaInformationGroupLength)), DicomTransferSyntax.ExplicitVRLittleEndian);
             metaStream.WriteTo(stream);
             DicomDatasetWriter.Write(stream, Dataset, syntax);
-            FileMetaInfo = meta;
         }
 
         public void Save(string fileName)

@@ -44,7 +44,6 @@ namespace Dicom
             UID = uid ?? throw new ArgumentNullException(nameof(uid));
             Name = name;
             Type = type;
-            IsRetired = retired;
         }
 
         public string UID { get; }
@@ -52,8 +51,6 @@ namespace Dicom
         public string Name { get; }
 
         public DicomUidType Type { get; }
-
-        public bool IsRetired { get; }
 
         /// <summary>
         /// Every SOP class under the storage root and every registered private SOP class is storage.

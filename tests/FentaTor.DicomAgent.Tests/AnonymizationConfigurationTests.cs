@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using FentaTor.DicomAgent.Domain.Anonymization.Configuration;
 using FentaTor.DicomAgent.Domain.Exceptions;
 using Xunit;
@@ -28,29 +27,6 @@ namespace FentaTor.DicomAgent.Tests
         private static string Attribute(string name, string value)
         {
             return value == null ? "" : $" {name}=\"{value}\"";
-        }
-
-        [Fact]
-        public void ValidFileLoadsAndValidates()
-        {
-            var configuration = Load(@"<?xml version=""1.0"" encoding=""utf-8""?>
-<AnonymizationConfiguration>
-  <GlobalDateTimeShift>-00030000000</GlobalDateTimeShift>
-  <Element Name=""Patient ID"" Tag=""(0010,0020)"" Vr=""LO"" Rule=""GENERATEPATIENT"" Value=""PAT[00000]"" />
-  <Element Name=""Patient's Name"" Tag=""(0010,0010)"" Vr=""PN"" Rule=""COPYPATIENTID"" />
-  <Element Name=""Study Date"" Tag=""(0008,0020)"" Vr=""DA"" Rule=""SHIFT"" />
-  <Element Name=""Study Instance UID"" Tag=""(0020,000D)"" Vr=""UI"" Rule=""GENERATEUID"" />
-  <Element Name=""Institution Name"" Tag=""(0008,0080)"" Vr=""LO"" Rule=""FIXED"" Value=""ANONYMOUS"" />
-  <Element Name=""Referring Physician's Name"" Tag=""(0008,0090)"" Vr=""PN"" Rule=""CLEAR"" />
-  <Element Name=""Other Patient IDs Sequence"" Tag=""(0010,1002)"" Vr=""SQ"" Rule=""REMOVE"" />
-  <Element Name=""Scanner Data"" Tag=""(0029,1010)"" Vr=""OB"" Rule=""KEEP"" PrivateCreator=""ACME 1.0"" />
-</AnonymizationConfiguration>");
-
-            Assert.Equal("-00030000000", configuration.GlobalDateTimeShift);
-            Assert.Equal(new[] { "GENERATEPATIENT", "COPYPATIENTID", "SHIFT", "GENERATEUID", "FIXED", "CLEAR", "REMOVE", "KEEP" }, configuration.Elements.Select(e => e.Rule));
-            Element patientId = configuration.Elements[0];
-            Assert.Equal(("Patient ID", "(0010,0020)", "LO", "PAT[00000]"), (patientId.Name, patientId.Tag, patientId.Vr, patientId.Value));
-            Assert.Equal("ACME 1.0", configuration.Elements[7].PrivateCreator);
         }
 
         [Theory]

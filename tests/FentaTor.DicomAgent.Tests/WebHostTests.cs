@@ -50,8 +50,7 @@ namespace FentaTor.DicomAgent.Tests
                 _appSettings = File.ReadAllBytes(_appSettingsPath);
                 _appSettingsWriteTime = File.GetLastWriteTimeUtc(_appSettingsPath);
 
-                var rootKeys = new[] { "Credentials", "Watched", "AnonymizationConfiguration", "OriginalDicomLocalStorage", "AnonymizedDicomLocalStorage" };
-                foreach (string key in rootKeys)
+                foreach (string key in AgentFixture.RootKeys)
                 {
                     Directory.CreateDirectory(Path.Combine(Root, key));
                 }
@@ -75,7 +74,7 @@ namespace FentaTor.DicomAgent.Tests
                     "--ScpHealthCheck:ReconnectRetryDelay=0",
                     "--Serilog:WriteTo:0:Args:configureLogger:WriteTo:0:Args:path=" + Path.Combine(LogDirectory, "app-.log")
                 };
-                args.AddRange(rootKeys.Select(key => $"--RootDirectory:{key}={Path.Combine(Root, key)}"));
+                args.AddRange(AgentFixture.RootKeys.Select(key => $"--RootDirectory:{key}={Path.Combine(Root, key)}"));
 
                 // First start on a new database: it is migrated, then services are stored as if
                 // the agent had stopped while one of them was running.

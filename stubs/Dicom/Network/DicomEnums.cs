@@ -3,35 +3,26 @@ namespace Dicom.Network
 {
     public enum DicomPriority
     {
-        Medium = 0x0000,
-        High = 0x0001,
-        Low = 0x0002
+        Medium = 0x0000
     }
 
     public enum DicomRejectResult
     {
-        Permanent = 1,
-        Transient = 2
+        Permanent = 1
     }
 
     public enum DicomRejectSource
     {
-        ServiceUser = 1,
-        ServiceProviderACSE = 2,
-        ServiceProviderPresentation = 3
+        ServiceUser = 1
     }
 
     public enum DicomRejectReason
     {
-        NoReasonGiven = 1,
-        ApplicationContextNotSupported = 2,
-        CallingAENotRecognized = 3,
         CalledAENotRecognized = 7
     }
 
     public enum DicomAbortSource
     {
-        ServiceUser = 0,
         ServiceProvider = 2
     }
 
@@ -39,9 +30,6 @@ namespace Dicom.Network
     {
         NotSpecified = 0,
         UnrecognizedPDU = 1,
-        UnexpectedPDU = 2,
-        UnrecognizedPDUParameter = 4,
-        UnexpectedPDUParameter = 5,
-        InvalidPDUParameter = 6
+        UnexpectedPDU = 2
     }
 }

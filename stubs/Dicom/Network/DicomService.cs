@@ -161,9 +161,7 @@ namespace Dicom.Network
                         }
                         catch (Exception e)
                         {
-                            // The provider is shown the dataset as received; the file goes once it has seen it.
                             _logger?.Log(LogLevel.Error, "The dataset of C-STORE request {0} could not be read: {1}", messageID, e.Message);
-                            File.WriteAllBytes(temporaryFile.Name, dataSet.ToArray());
                             await storeProvider.OnCStoreRequestExceptionAsync(temporaryFile.Name, e);
                             TemporaryFileRemover.Delete(temporaryFile);
                             await SendResponseAsync(pc, CStoreRSP, messageID, sopClassUID, sopInstanceUID, DicomStatus.ProcessingFailure);

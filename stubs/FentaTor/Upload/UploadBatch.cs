@@ -7,12 +7,6 @@ namespace FentaTor.Upload
     {
         public UploadBatch(string workspaceId, IList<UploadProcessingResult> results)
         {
-            WorkspaceId = workspaceId;
-            Results = results;
         }
-
-        public string WorkspaceId { get; }
-
-        public IList<UploadProcessingResult> Results { get; }
     }
 }
