@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Dicom;
 using FentaTor.DicomAgent.Domain.AggregatesModel.PatientIdMappingAggregate;
+using FentaTor.DicomAgent.Domain.Exceptions;
 using FentaTor.DicomAgent.Domain.AggregatesModel.UidMappingAggregate;
 using FentaTor.DicomAgent.Domain.Anonymization.Configuration;
 using FentaTor.DicomAgent.Domain.Anonymization.Tools;
@@ -138,6 +141,22 @@ namespace FentaTor.DicomAgent.Tests
             Assert.Equal(("GP0042X", "NAME^00"), (first.GetString(DicomTag.PatientID), first.GetString(DicomTag.PatientName)));
             Assert.Equal(("GP0043X", "NAME^01"), (next.GetString(DicomTag.PatientID), next.GetString(DicomTag.PatientName)));
             Assert.Equal(("GP0042X", "NAME^00"), (again.GetString(DicomTag.PatientID), again.GetString(DicomTag.PatientName)));
+        }
+
+        [Fact]
+        public async Task Refused_patient_rule_values_leave_the_mapping_locks_free()
+        {
+            var provider = _agent.Services.GetRequiredService<IPatientAnonymizedStringProvider>();
+
+            await Assert.ThrowsAsync<PatientIdMappingException>(() => provider.GetAnonymizedPatientIdAsync("P1", "NO NUMBER"));
+            await Assert.ThrowsAsync<PatientNameMappingException>(() => provider.GetAnonymizedPatientNameAsync("P1", "NO NUMBER"));
+
+            // A lock released without being held would let two callers in at once.
+            foreach (string name in new[] { "_patientIdMappingLock", "_patientNameMappingLock" })
+            {
+                var mappingLock = (SemaphoreSlim)typeof(PatientAnonymizedStringProvider).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.InRange(mappingLock.CurrentCount, 0, 1);
+            }
         }
 
         [Fact]

@@ -2,10 +2,17 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Dicom;
 using FentaTor.DicomAgent.Application.Scps.Commands;
 using FentaTor.DicomAgent.Application.Scps.Dtos;
+using FentaTor.DicomAgent.Domain.AggregatesModel.SCPServiceAggregate;
+using FentaTor.DicomAgent.Domain.Exceptions;
+using FentaTor.DicomAgent.Infrastructure.FileSystem;
+using FentaTor.DicomAgent.Infrastructure.Scp;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace FentaTor.DicomAgent.Tests
@@ -25,7 +32,7 @@ namespace FentaTor.DicomAgent.Tests
             _agent = agent;
         }
 
-        private static string WriteDicomFile(string folder, string patientId, string sopInstanceUid)
+        private static string WriteDicomFile(string folder, string patientId, string sopInstanceUid, string institution = "Clinic")
         {
             var dataset = new DicomDataset();
             dataset.AddOrUpdate(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
@@ -35,7 +42,7 @@ namespace FentaTor.DicomAgent.Tests
             dataset.AddOrUpdate(DicomTag.Modality, "OT");
             dataset.AddOrUpdate(DicomTag.PatientID, patientId);
             dataset.AddOrUpdate(DicomTag.PatientName, "Doe^John");
-            dataset.AddOrUpdate(DicomVR.LO, InstitutionName, "Clinic");
+            dataset.AddOrUpdate(DicomVR.LO, InstitutionName, institution);
             string path = Path.Combine(folder, sopInstanceUid + ".dcm");
             new DicomFile(dataset).Save(path);
             return path;
@@ -123,14 +130,62 @@ namespace FentaTor.DicomAgent.Tests
             string staging = Directory.CreateDirectory(Path.Combine(_agent.Root, "staging")).FullName;
             string notDicom = Path.Combine(dto.WatchedFolderPath, "notes.txt");
             File.WriteAllText(notDicom, "not DICOM");
-            foreach (string file in new[] { WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.21"), WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.22") })
-            {
-                File.Copy(file, Path.Combine(dto.WatchedFolderPath, Path.GetFileName(file)));
-            }
+            string copied = WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.21");
+            string moved = WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.22");
+            File.Copy(copied, Path.Combine(dto.WatchedFolderPath, Path.GetFileName(copied)));
+            File.Move(moved, Path.Combine(dto.WatchedFolderPath, Path.GetFileName(moved)));
 
             await WaitUntilAsync(() => DicomFilesUnder(dto.WatchedFolderPath).Length == 0);
             Assert.Equal(2, DicomFilesUnder(dto.LocalStoragePathOriginal).Length);
             Assert.True(File.Exists(notDicom));
+
+            // The same instance again, shorter: its stored copy is replaced, not overwritten in part.
+            string stored = Path.Combine(dto.LocalStoragePathOriginal, "P2_Doe^John", "1.2.826.0.1.3680043.2.1125.1", "OT.1.2.826.0.1.3680043.2.1125.21.dcm");
+            long storedLength = new FileInfo(stored).Length;
+            File.Move(WriteDicomFile(staging, "P2", "1.2.826.0.1.3680043.2.1125.21", "C"), Path.Combine(dto.WatchedFolderPath, "again.dcm"));
+            await WaitUntilAsync(() => DicomFilesUnder(dto.WatchedFolderPath).Length == 0);
+            Assert.Equal("C", DicomFile.Open(stored).Dataset.GetString(InstitutionName));
+            Assert.True(new FileInfo(stored).Length < storedLength);
+        }
+
+        [Fact]
+        public async Task Stopped_watcher_dispatches_nothing_until_started_again()
+        {
+            string folder = NewFolder("Watched");
+            using var watcher = new AgentFileSystemWatcher(folder, _agent.Configuration, _agent.Services.GetRequiredService<ILoggerFactory>());
+            int batches = 0;
+            watcher.BatchReady += (sender, e) => Interlocked.Increment(ref batches);
+            watcher.Start();
+            watcher.Stop();
+            string file = Path.Combine(folder, "queued.dcm");
+            File.WriteAllText(file, "queued");
+            watcher.IncomingQueue.Enqueue(new AgentFileSystemWatcher.QueueItem(file));
+
+            await Task.Delay(1500);
+            Assert.Equal(0, batches);
+            watcher.Start();
+            Assert.Equal(1, batches);
+        }
+
+        [Fact]
+        public async Task Service_whose_start_failed_starts_and_stops_on_retry()
+        {
+            ScpServiceDto dto = _agent.NewServiceDto("retried");
+            dto.EnableFolderWatching = true;
+            dto.WatchedFolderPath = NewFolder("Watched");
+            Guid id = Guid.Parse(((ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = dto })).Dto).Id);
+            Directory.Delete(dto.WatchedFolderPath);
+            using (IServiceScope scope = _agent.Services.CreateScope())
+            {
+                ScpService service = await scope.ServiceProvider.GetRequiredService<IScpServiceRepository>().GetAsync(id);
+                await Assert.ThrowsAsync<ScpServiceException>(() => _agent.Services.GetRequiredService<ICStoreScpMgr>().StartScpServiceAsync(service));
+            }
+            Directory.CreateDirectory(dto.WatchedFolderPath);
+
+            Assert.Null((await _agent.SendAsync(new StartScpCommand { Id = id })).Error);
+            Assert.True(AgentFixture.PortAnswers(dto.Port));
+            Assert.Null((await _agent.SendAsync(new StopScpCommand { Id = id })).Error);
+            Assert.False(AgentFixture.PortAnswers(dto.Port));
         }
     }
 }

@@ -301,6 +301,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             IUidMappingRepository uidMappingRepository;
             IQueryable<UidMapping> queryable;
             UidMapping uidMapping;
+            bool isLockHeld = false;
             try
             {
                 // The original UID is read before anything is replaced, so it keys the mapping
@@ -312,6 +313,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
                     // and the insert so one original UID never gets two anonymized UIDs. Each
                     // branch releases the lock exactly once before leaving.
                     await _uidMappingLock.WaitAsync();
+                    isLockHeld = true;
                     uidMappingRepository = scope.ServiceProvider.GetService<IUidMappingRepository>();
                     queryable = uidMappingRepository.Where(x => x.OriginalUid == originalUid);
                     string anonymizedUid;
@@ -320,6 +322,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
                     if (queryable.Any())
                     {
                         _uidMappingLock.Release();
+                        isLockHeld = false;
                         anonymizedUid = queryable.First().AnonymizedUid;
                     }
                     else
@@ -331,13 +334,17 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
                         // waiting on the lock sees it.
                         await uidMappingRepository.UnitOfWork.SaveEntitiesAsync();
                         _uidMappingLock.Release();
+                        isLockHeld = false;
                     }
                     dicomDataset.AddOrUpdate(new DicomUniqueIdentifier(dicomItem.Tag, anonymizedUid));
                 }
             }
             catch (Exception exception)
             {
-                _uidMappingLock.Release();
+                if (isLockHeld)
+                {
+                    _uidMappingLock.Release();
+                }
                 throw new AnonymizerException($"An exception occurred replacing the UID for element \"{element}\"", exception);
             }
         }

@@ -53,14 +53,16 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             {
                 throw new ArgumentNullException(nameof(generatePatientIdRuleValue));
             }
+            var isLockHeld = false;
             try
             {
                 ValidateGeneratePatientIdRuleValue(generatePatientIdRuleValue);
 
                 using var scope = _serviceScopeFactory.CreateScope();
-                // The lock is taken after the scope is created, so the catch block's Release runs
-                // only when WaitAsync has already succeeded or a later step failed.
+                // The catch block releases the lock only while it is held, since validation or the
+                // scope can fail before WaitAsync.
                 await _patientIdMappingLock.WaitAsync();
+                isLockHeld = true;
                 var patientIdMappingRepository = scope.ServiceProvider.GetService<IPatientIdMappingRepository>();
                 var patientIdMappings = patientIdMappingRepository
                     .Where(x => x.OriginalPatientId == originalPatientId && x.GeneratePatientIdRuleValue == generatePatientIdRuleValue);
@@ -69,6 +71,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
                 if (patientIdMappings.Any())
                 {
                     _patientIdMappingLock.Release();
+                    isLockHeld = false;
                     return patientIdMappings.First().AnonymizedPatientId;
                 }
 
@@ -83,7 +86,10 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             }
             catch (Exception ex)
             {
-                _patientIdMappingLock.Release();
+                if (isLockHeld)
+                {
+                    _patientIdMappingLock.Release();
+                }
                 throw new PatientIdMappingException(PatientIdMappingExceptionCode.UnknownError, $"An exception occurred getting or adding a patient ID mapping for patient ID \"{originalPatientId}\" and rule value \"{generatePatientIdRuleValue}\".", ex);
             }
         }
@@ -99,18 +105,21 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             {
                 throw new ArgumentNullException(nameof(generatePatientNameRuleValue));
             }
+            var isLockHeld = false;
             try
             {
                 ValidateGeneratePatientNameRuleValue(generatePatientNameRuleValue);
 
                 using var scope = _serviceScopeFactory.CreateScope();
                 await _patientNameMappingLock.WaitAsync();
+                isLockHeld = true;
                 var patientNameMappingRepository = scope.ServiceProvider.GetService<IPatientNameMappingRepository>();
                 var patientNameMappings = patientNameMappingRepository
                     .Where(x => x.OriginalPatientId == originalPatientId && x.GeneratePatientNameRuleValue == generatePatientNameRuleValue);
                 if (patientNameMappings.Any())
                 {
                     _patientNameMappingLock.Release();
+                    isLockHeld = false;
                     return patientNameMappings.First().AnonymizedPatientName;
                 }
 
@@ -123,7 +132,10 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             }
             catch (Exception ex)
             {
-                _patientNameMappingLock.Release();
+                if (isLockHeld)
+                {
+                    _patientNameMappingLock.Release();
+                }
                 throw new PatientNameMappingException(PatientNameMappingExceptionCode.UnknownError, $"An exception occurred getting or adding a patient name mapping for patient ID \"{originalPatientId}\" and rule value \"{generatePatientNameRuleValue}\".", ex);
             }
         }

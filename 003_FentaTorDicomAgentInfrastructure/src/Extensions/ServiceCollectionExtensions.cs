@@ -50,7 +50,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Extensions
                 _ = Directory.CreateDirectory(sqLiteDirectory);
             }
 
-            string SqLiteConnectionString = string.Format("Data Source=" + Path.Combine(sqLiteDirectory, sqLiteName));
+            string SqLiteConnectionString = string.Format("Data Source={0}", Path.Combine(sqLiteDirectory, sqLiteName));
             // AddDbContext registers the context as scoped; the transient repositories below get
             // the context of the scope they are resolved in. Migrations are looked up in the named
             // assembly, so renaming it breaks them.

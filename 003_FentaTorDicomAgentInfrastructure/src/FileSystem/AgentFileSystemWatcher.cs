@@ -124,8 +124,11 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
         _watcher.IncludeSubdirectories = true;
         _watcher.InternalBufferSize = 1024 * 64; // 64K, the maximum
         _watcher.EnableRaisingEvents = false;
-        // Only Changed is handled. Writing into a new file raises it.
+        // Writing into a new file raises Changed; a file moved or renamed into the directory
+        // raises only Created or Renamed.
         _watcher.Changed += Watcher_Changed;
+        _watcher.Created += Watcher_Changed;
+        _watcher.Renamed += Watcher_Changed;
         _watcher.Error += Watcher_Error;
       };
     }
@@ -164,6 +167,7 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
     public void Stop()
     {
       _watcher.EnableRaisingEvents = false;
+      _incomingQueueCheckTimer.Stop();
       _idleTimer.Stop();
       // Collected files not yet dispatched are discarded.
       _batch.Clear();
@@ -217,33 +221,42 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
         // half-filled batch mid-loop.
         _incomingQueueCheckTimer.Stop();
         _idleTimer.Stop();
-        while (_incomingQueue.TryPeek(out QueueItem queueItem))
+        try
         {
-          // Only entries older than half the minimum idle time (100 / 2 = 50 ms) are taken. The
-          // queue is in arrival order, so the first younger entry ends the drain and the rest wait
-          // for the next poll.
-          if ((DateTime.Now - queueItem.ArrivalTime).TotalMilliseconds > _minIdleMilliseconds / 2)
+          while (_incomingQueue.TryPeek(out QueueItem queueItem))
           {
-            _incomingQueue.TryDequeue(out QueueItem item);
-            // A file still being written raises repeated Changed events. While a later entry for
-            // the same path is queued, this one is dropped, so the file is handled once, after its
-            // last event has aged.
-            if (!_incomingQueue.Any(x => x.Path.Equals(item.Path)))
+            // Only entries older than half the minimum idle time (100 / 2 = 50 ms) are taken. The
+            // queue is in arrival order, so the first younger entry ends the drain and the rest wait
+            // for the next poll.
+            if ((DateTime.Now - queueItem.ArrivalTime).TotalMilliseconds > _minIdleMilliseconds / 2)
             {
-              // A locked file is not requeued here. It reaches a batch only if a later Changed
-              // event queues it again.
-              if (!IsFileLocked(item.Path))
-                AddToBatch(item.Path);
+              _incomingQueue.TryDequeue(out QueueItem item);
+              // A file still being written raises repeated Changed events. While a later entry for
+              // the same path is queued, this one is dropped, so the file is handled once, after its
+              // last event has aged.
+              if (!_incomingQueue.Any(x => x.Path.Equals(item.Path)))
+              {
+                // A locked file is not requeued here. It reaches a batch only if a later Changed
+                // event queues it again.
+                if (!IsFileLocked(item.Path))
+                  AddToBatch(item.Path);
+              }
             }
+            else
+              break;
           }
-          else
-            break;
         }
-      
-        _incomingQueueCheckTimer.Start();
-        // The one-shot idle timer restarts after every drain, so a batch is sent once no new files
-        // have been drained for IdleTimeMilliseconds.
-        _idleTimer.Start();
+        finally
+        {
+          // The timers restart even when a file fails, unless Stop was called during the drain.
+          // The one-shot idle timer restarts after every drain, so a batch is sent once no new
+          // files have been drained for IdleTimeMilliseconds.
+          if (_isEnabled)
+          {
+            _incomingQueueCheckTimer.Start();
+            _idleTimer.Start();
+          }
+        }
       }
     }
 
@@ -285,12 +298,16 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
       var info = new FileInfo(path);
       if (info.Exists)
       {
-        // A path appears at most once within a batch.
-        if (!_batch.Contains(info.FullName))
-          _batch.Add(info.FullName);
+        // The idle timer can dispatch at the same time, so adding and swapping share a lock.
+        lock (_batchLock)
+        {
+          // A path appears at most once within a batch.
+          if (!_batch.Contains(info.FullName))
+            _batch.Add(info.FullName);
 
-        if (_batch.Count >= _batchCapacity)
-          DispatchBatch();
+          if (_batch.Count >= _batchCapacity)
+            DispatchBatch();
+        }
       }
     }
 
@@ -299,16 +316,19 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
     /// </summary>
     private void DispatchBatch()
     {
-      // The bag is swapped before the event is raised, so files added while handlers run go into
-      // the next batch. Handlers receive an array copy.
-      ConcurrentBag<string> toBeDispatched = _batch;
-      _batch = new ConcurrentBag<string>();
-
-      // An empty batch raises no event and is not counted.
-      if (toBeDispatched.Count > 0)
+      lock (_batchLock)
       {
-        BatchReady?.Invoke(this, new BatchReadyEventArgs(toBeDispatched.ToArray()));
-        BatchesDispatched += 1;
+        // The bag is swapped before the event is raised, so files added while handlers run go
+        // into the next batch. Handlers receive an array copy.
+        ConcurrentBag<string> toBeDispatched = _batch;
+        _batch = new ConcurrentBag<string>();
+
+        // An empty batch raises no event and is not counted.
+        if (toBeDispatched.Count > 0)
+        {
+          BatchReady?.Invoke(this, new BatchReadyEventArgs(toBeDispatched.ToArray()));
+          BatchesDispatched += 1;
+        }
       }
     }
 
@@ -382,6 +402,7 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
 
     private ConcurrentQueue<QueueItem> _incomingQueue;
     private ConcurrentBag<string> _batch;
+    private readonly object _batchLock = new object();
     private int _batchCapacity;
     private const int _defaultBatchCapacity = 50;
     private const int _minBatchCapacity = 1;

@@ -225,7 +225,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
                     {
                         System.IO.Directory.CreateDirectory(fullName);
                     }
-                    using (System.IO.FileStream fileStream = new System.IO.FileStream(localPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.Write))
+                    using (System.IO.FileStream fileStream = new System.IO.FileStream(localPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Write))
                     {
                         dicomFile.Save(fileStream);
                     }

@@ -66,7 +66,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
 
         /// <summary>
         /// Builds the configuration first, then the TCP server, then the folder watcher. On failure
-        /// everything created so far is disposed before rethrowing.
+        /// everything created so far is disposed and taken out of the maps before rethrowing.
         /// </summary>
         public async Task StartScpServiceAsync(ScpService scpService)
         {
@@ -143,6 +143,12 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
                 }
                 dicomServer?.Dispose();
                 cStoreScpConfiguration?.Dispose();
+                // Only the entries of this attempt leave the maps, so a retry can add its own and
+                // a service already running keeps its entries.
+                _scpServiceIdConfigurationMap.TryRemove(new KeyValuePair<Guid, CStoreScpConfiguration>(scpService.Id, cStoreScpConfiguration));
+                _scpServiceIdDicomServerMap.TryRemove(new KeyValuePair<Guid, IDicomServer>(scpService.Id, dicomServer));
+                _scpServiceIdDicomFolderWatcherMap.TryRemove(new KeyValuePair<Guid, IAgentFileSystemWatcher>(scpService.Id, dicomFolderWatcher));
+                _scpServiceIdDicomFileStorerMap.TryRemove(new KeyValuePair<Guid, IDicomFileStorer>(scpService.Id, dicomFileStorer));
                 throw;
             }
             catch (Exception ex)
@@ -158,6 +164,10 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
                 }
                 dicomServer?.Dispose();
                 cStoreScpConfiguration?.Dispose();
+                _scpServiceIdConfigurationMap.TryRemove(new KeyValuePair<Guid, CStoreScpConfiguration>(scpService.Id, cStoreScpConfiguration));
+                _scpServiceIdDicomServerMap.TryRemove(new KeyValuePair<Guid, IDicomServer>(scpService.Id, dicomServer));
+                _scpServiceIdDicomFolderWatcherMap.TryRemove(new KeyValuePair<Guid, IAgentFileSystemWatcher>(scpService.Id, dicomFolderWatcher));
+                _scpServiceIdDicomFileStorerMap.TryRemove(new KeyValuePair<Guid, IDicomFileStorer>(scpService.Id, dicomFileStorer));
                 throw new CStoreScpManagerException(ScpServiceExceptionCode.Default, "An error occurred starting the service " + scpService.Name, ex);
             }
         }

@@ -87,13 +87,27 @@ namespace FentaTor.DicomAgent.Tests
             WorkspaceId = FentaTor.WorkspaceId,
         };
 
+        private static readonly HashSet<int> GivenPorts = new HashSet<int>();
+
+        /// <summary>
+        /// A free port not given before: a service that is not started leaves its port free, and
+        /// the validator refuses a port that another service already has.
+        /// </summary>
         public static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            lock (GivenPorts)
+            {
+                int port;
+                do
+                {
+                    var listener = new TcpListener(IPAddress.Loopback, 0);
+                    listener.Start();
+                    port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    listener.Stop();
+                }
+                while (!GivenPorts.Add(port));
+                return port;
+            }
         }
 
         public static bool PortAnswers(int port)
