@@ -21,7 +21,7 @@ namespace FentaTor.DicomAgent.Web
     {
       AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
       {
-        Log.Debug((Exception)e.ExceptionObject, "Encountered an unhandled exception");
+        Log.Fatal((Exception)e.ExceptionObject, "Encountered an unhandled exception");
       };
       TaskScheduler.UnobservedTaskException += (sender, e) =>
       {
@@ -44,7 +44,12 @@ namespace FentaTor.DicomAgent.Web
       }
       catch (Exception ex)
       {
-        Log.Fatal("Error starting application: " + ex.Message);
+        Log.Fatal(ex, "Error starting application: " + ex.Message);
+        Environment.ExitCode = 1;
+      }
+      finally
+      {
+        Log.CloseAndFlush();
       }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using FentaTor.DicomAgent.Application.Scps.Commands;
@@ -44,13 +45,38 @@ namespace FentaTor.DicomAgent.Tests
             return (await scope.ServiceProvider.GetRequiredService<IScpServiceRepository>().GetAsync(id)).Status;
         }
 
-        private async Task WaitForStatusAsync(Guid id, ScpServiceStatus status)
+        /// <summary>
+        /// The status is saved before its started or stopped event runs, so the port follows it.
+        /// </summary>
+        private async Task WaitForStatusAsync(Guid id, ScpServiceStatus status, int port)
         {
-            for (int i = 0; i < 200 && await StatusAsync(id) != status; i++)
+            bool answers = status == ScpServiceStatus.On;
+            for (int i = 0; i < 200 && (await StatusAsync(id) != status || AgentFixture.PortAnswers(port) != answers); i++)
             {
                 await Task.Delay(100);
             }
-            Assert.Equal(status, await StatusAsync(id));
+            Assert.Equal((status, answers), (await StatusAsync(id), AgentFixture.PortAnswers(port)));
+        }
+
+        [Fact]
+        public async Task Check_ended_by_shutdown_leaves_the_service_on()
+        {
+            // The other test leaves FentaTor refusing the agent's credentials.
+            File.Copy(_agent.CredentialsFilePath, _agent.FentaTor.CredentialsFilePath, true);
+            Guid id = Guid.Parse(((ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = _agent.NewServiceDto("shutdown") })).Dto).Id);
+            using (var scope = _agent.Services.CreateScope())
+            {
+                var repository = scope.ServiceProvider.GetRequiredService<IScpServiceRepository>();
+                (await repository.GetAsync(id)).Status = ScpServiceStatus.On;
+                await repository.UnitOfWork.SaveEntitiesAsync();
+            }
+            var healthCheck = ActivatorUtilities.CreateInstance<ScpHealthCheckBackgroundService>(_agent.Services);
+
+            MethodInfo doHealthChecks = typeof(ScpHealthCheckBackgroundService).GetMethod("DoHealthChecksAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+            await (Task)doHealthChecks.Invoke(healthCheck, new object[] { new CancellationToken(true) });
+            await Task.Delay(1000);
+
+            Assert.Equal(ScpServiceStatus.On, await StatusAsync(id));
         }
 
         [Fact]
@@ -71,19 +97,15 @@ namespace FentaTor.DicomAgent.Tests
             await healthCheck.StartAsync(CancellationToken.None);
             try
             {
-                await WaitForStatusAsync(id, ScpServiceStatus.On);
-                Assert.True(AgentFixture.PortAnswers(dto.Port));
+                await WaitForStatusAsync(id, ScpServiceStatus.On, dto.Port);
 
                 await _agent.FentaTor.StopAsync();
-                await WaitForStatusAsync(id, ScpServiceStatus.Error);
-                Assert.False(AgentFixture.PortAnswers(dto.Port));
+                await WaitForStatusAsync(id, ScpServiceStatus.Error, dto.Port);
                 await _agent.FentaTor.StartAsync();
-                await WaitForStatusAsync(id, ScpServiceStatus.On);
-                Assert.True(AgentFixture.PortAnswers(dto.Port));
+                await WaitForStatusAsync(id, ScpServiceStatus.On, dto.Port);
 
                 File.WriteAllText(_agent.FentaTor.CredentialsFilePath, "{\"id\":\"other\",\"secret\":\"other\"}");
-                await WaitForStatusAsync(id, ScpServiceStatus.Off);
-                Assert.False(AgentFixture.PortAnswers(dto.Port));
+                await WaitForStatusAsync(id, ScpServiceStatus.Off, dto.Port);
             }
             finally
             {

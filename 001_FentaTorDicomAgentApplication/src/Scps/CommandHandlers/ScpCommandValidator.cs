@@ -289,7 +289,7 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
         public void ValidateAeTitle(string aeTitle)
         {
             // Valid AE title
-            Regex invalidAeTitleChars = new Regex("[\u241B\r\n\f\\\\]+");
+            Regex invalidAeTitleChars = new Regex("[\u001B\r\n\f\\\\]+");
             if (String.IsNullOrWhiteSpace(aeTitle) || aeTitle.Length > 16 || invalidAeTitleChars.IsMatch(aeTitle))
                 throw new ScpServiceException(ScpServiceExceptionCode.AeTitleInvalidOrMissing, "The AE title must be non-empty, 16 characters or less, and cannot contain a backslash, LF, FF, CR, or ESC.");
         }

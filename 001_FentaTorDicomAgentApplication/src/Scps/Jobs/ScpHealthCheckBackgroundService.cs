@@ -151,6 +151,13 @@ namespace FentaTor.DicomAgent.Application.Scps.Jobs
                         }
                         else
                         {
+                            // A shutdown can end the checks before any attempt, which leaves no
+                            // result to act on.
+                            if (stoppingToken.IsCancellationRequested)
+                            {
+                                return;
+                            }
+
                             if (_reconnectRetryDelay <= 0)
                             {
                                 await UpdateScpServiceStatusAsync(scpService, ScpServiceStatus.Off, new ScpServiceStoppedEvent(scpService), scpServiceRepository);
@@ -165,9 +172,6 @@ namespace FentaTor.DicomAgent.Application.Scps.Jobs
                                 // The stopped event pauses the receiving service while the status
                                 // stays Reconnecting rather than Off.
                                 await UpdateScpServiceStatusAsync(scpService, ScpServiceStatus.Reconnecting, new ScpServiceStoppedEvent(scpService), scpServiceRepository);
-                                // Failure can be null here if cancellation ended both retry loops
-                                // before any attempt failed, so .Message would throw and the outer
-                                // catch would log it.
                                 _logger.LogError(status.Failure, $"Service \"{scpService.Name}\" was paused due to \"{status.Failure.Message}\"");
                                 _logger.LogInformation($"Service \"{scpService.Name}\" is attempting to reconnect to FentaTor...");
                                 await ReconnectAsync(scpService, stoppingToken, scpServiceRepository, fentatorApiWrapper);
