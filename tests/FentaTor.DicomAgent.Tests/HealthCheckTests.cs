@@ -45,6 +45,16 @@ namespace FentaTor.DicomAgent.Tests
             return (await scope.ServiceProvider.GetRequiredService<IScpServiceRepository>().GetAsync(id)).Status;
         }
 
+        private async Task<Guid> CreateWithStatusAsync(ScpServiceDto dto, ScpServiceStatus status)
+        {
+            Guid id = Guid.Parse(((ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = dto })).Dto).Id);
+            using var scope = _agent.Services.CreateScope();
+            var repository = scope.ServiceProvider.GetRequiredService<IScpServiceRepository>();
+            (await repository.GetAsync(id)).Status = status;
+            await repository.UnitOfWork.SaveEntitiesAsync();
+            return id;
+        }
+
         /// <summary>
         /// The status is saved before its started or stopped event runs, so the port follows it.
         /// </summary>
@@ -63,13 +73,7 @@ namespace FentaTor.DicomAgent.Tests
         {
             // The other test leaves FentaTor refusing the agent's credentials.
             File.Copy(_agent.CredentialsFilePath, _agent.FentaTor.CredentialsFilePath, true);
-            Guid id = Guid.Parse(((ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = _agent.NewServiceDto("shutdown") })).Dto).Id);
-            using (var scope = _agent.Services.CreateScope())
-            {
-                var repository = scope.ServiceProvider.GetRequiredService<IScpServiceRepository>();
-                (await repository.GetAsync(id)).Status = ScpServiceStatus.On;
-                await repository.UnitOfWork.SaveEntitiesAsync();
-            }
+            Guid id = await CreateWithStatusAsync(_agent.NewServiceDto("shutdown"), ScpServiceStatus.On);
             var healthCheck = ActivatorUtilities.CreateInstance<ScpHealthCheckBackgroundService>(_agent.Services);
 
             MethodInfo doHealthChecks = typeof(ScpHealthCheckBackgroundService).GetMethod("DoHealthChecksAsync", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -83,13 +87,7 @@ namespace FentaTor.DicomAgent.Tests
         public async Task Service_left_running_is_restarted_paused_while_FentaTor_is_down_and_switched_off_when_refused()
         {
             ScpServiceDto dto = _agent.NewServiceDto("checked");
-            Guid id = Guid.Parse(((ScpServiceDto)(await _agent.SendAsync(new CreateScpCommand { ScpServiceDto = dto })).Dto).Id);
-            using (var scope = _agent.Services.CreateScope())
-            {
-                var repository = scope.ServiceProvider.GetRequiredService<IScpServiceRepository>();
-                (await repository.GetAsync(id)).Status = ScpServiceStatus.Running;
-                await repository.UnitOfWork.SaveEntitiesAsync();
-            }
+            Guid id = await CreateWithStatusAsync(dto, ScpServiceStatus.Running);
             await _agent.SendAsync(new StartAllScpServicesCommand());
             Assert.Equal(ScpServiceStatus.CrashRecovery, await StatusAsync(id));
 
