@@ -12,9 +12,9 @@ namespace FentaTor.DicomAgent.Domain.AggregatesModel.PatientIdMappingAggregate
     /// </summary>
     public interface IPatientIdMappingRepository : IRepository<PatientIdMapping>
     {
-        PatientIdMapping Add(PatientIdMapping uidMapping);
-        PatientIdMapping Update(PatientIdMapping uidMapping);
-        void Delete(PatientIdMapping uidMapping);
+        PatientIdMapping Add(PatientIdMapping patientIdMapping);
+        PatientIdMapping Update(PatientIdMapping patientIdMapping);
+        void Delete(PatientIdMapping patientIdMapping);
         /// <summary>
         /// A ValueTask should be awaited only once; store the result, not the task.
         /// </summary>

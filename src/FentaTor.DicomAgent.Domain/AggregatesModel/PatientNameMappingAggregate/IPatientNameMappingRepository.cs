@@ -12,9 +12,9 @@ namespace FentaTor.DicomAgent.Domain.AggregatesModel.PatientNameMappingAggregate
     /// </summary>
     public interface IPatientNameMappingRepository:IRepository<PatientNameMapping>
     {
-        PatientNameMapping Add(PatientNameMapping uidMapping);
-        PatientNameMapping Update(PatientNameMapping uidMapping);
-        void Delete(PatientNameMapping uidMapping);
+        PatientNameMapping Add(PatientNameMapping patientNameMapping);
+        PatientNameMapping Update(PatientNameMapping patientNameMapping);
+        void Delete(PatientNameMapping patientNameMapping);
         /// <summary>
         /// Awaiting a ValueTask twice is not allowed; await it once and keep the entity.
         /// </summary>
