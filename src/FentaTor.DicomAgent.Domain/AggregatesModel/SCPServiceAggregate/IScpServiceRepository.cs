@@ -14,7 +14,7 @@ namespace FentaTor.DicomAgent.Domain.AggregatesModel.SCPServiceAggregate
         ScpService Add(ScpService service);
         ScpService Update(ScpService service);
         void Delete(ScpService service);
-        ValueTask<ScpService> GetAsync(Guid SCPServiceId);
+        ValueTask<ScpService> GetAsync(Guid scpServiceId);
         Task<IQueryable<ScpService>> GetAsync();
         /// <summary>
         /// The predicate is an expression tree and must be translatable by the query provider.
