@@ -71,7 +71,7 @@ namespace FentaTor.DicomAgent.Web
         DicomUID.Register(varianEclipseRtPlan);
 
         var mediator = services.GetRequiredService<IMediator>();
-        var response = await mediator.Send(new StartAllScpServicesCommand());
+        await mediator.Send(new StartAllScpServicesCommand());
       }
     }
 
