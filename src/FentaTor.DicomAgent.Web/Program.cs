@@ -67,8 +67,8 @@ namespace FentaTor.DicomAgent.Web
         scpMgr.SetTemporaryDicomStorePath(Environment.ExpandEnvironmentVariables(configuration.GetSection("TemporaryDicomStorePath").Value));
 
         // Register a private UID for Varian Ethos RT Plan storage
-        DicomUID varianEclipseRtPlan = new DicomUID("1.2.246.352.70.1.70", "PrivateRTPlanStorageVarianEthos", DicomUidType.SOPClass, false);
-        DicomUID.Register(varianEclipseRtPlan);
+        DicomUID varianEthosRtPlan = new DicomUID("1.2.246.352.70.1.70", "PrivateRTPlanStorageVarianEthos", DicomUidType.SOPClass, false);
+        DicomUID.Register(varianEthosRtPlan);
 
         var mediator = services.GetRequiredService<IMediator>();
         await mediator.Send(new StartAllScpServicesCommand());
