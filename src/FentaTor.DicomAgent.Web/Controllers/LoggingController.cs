@@ -109,15 +109,15 @@ namespace FentaTor.DicomAgent.Web.Controllers
           .Select(f =>
           {
             var parts = Path.GetFileNameWithoutExtension(f.Name).Split('_');
-            // Extract prefix and underscore
+            // Extract prefix and number
             string prefix = parts[0];
-            int underscore = 0;
+            int number = 0;
             if (parts.Length > 1 && int.TryParse(parts[1], out var parsedInt))
             {
               // If there is an underscore, try to parse it as an integer
-              underscore = parsedInt;
+              number = parsedInt;
             }
-            return (f.Name, Prefix: prefix, Number: underscore);
+            return (f.Name, Prefix: prefix, Number: number);
           })
           .OrderByDescending(e => e.Prefix)
           .ThenByDescending(e => e.Number)
