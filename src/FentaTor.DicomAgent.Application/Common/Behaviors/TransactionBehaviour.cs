@@ -23,7 +23,7 @@ namespace FentaTor.DicomAgent.Application.Common.Behaviors
             if (serviceProvider == null) throw new ArgumentNullException(nameof(serviceProvider));
             // Resolves the concrete ScpServiceContext; if it is not registered, _dbContext is null
             // and Handle falls into the general catch.
-            _dbContext = serviceProvider.GetService<ScpServiceContext>() as IScpServiceContext;
+            _dbContext = serviceProvider.GetService<ScpServiceContext>();
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
