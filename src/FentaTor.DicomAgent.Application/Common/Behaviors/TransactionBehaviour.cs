@@ -41,9 +41,9 @@ namespace FentaTor.DicomAgent.Application.Common.Behaviors
                 var response = await next();
                 // A handler that reports an error is not committed, so its changes are left out of
                 // the transaction.
-                if (response is ResponseInfo responsError && responsError.Error != null)
+                if (response is ResponseInfo responseInfo && responseInfo.Error != null)
                 {
-                    _logger.LogError(responsError.Error.ErrorMsg);
+                    _logger.LogError(responseInfo.Error.ErrorMsg);
                     return response;
                 }
 
