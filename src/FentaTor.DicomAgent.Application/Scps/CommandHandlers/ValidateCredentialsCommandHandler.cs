@@ -54,8 +54,8 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
         }
         else
         {
-          ScpService update = await _scpServiceRepository.GetAsync(request.ScpServiceId);
-          if (update == null)
+          ScpService scpService = await _scpServiceRepository.GetAsync(request.ScpServiceId);
+          if (scpService == null)
           {
             return new ResponseInfo()
             {
@@ -66,7 +66,7 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
           }
           // Stored credentials are tested against the request's base URL, not the one saved on the
           // service.
-          credentials = new FentaTorCredentials() { Id = update.ClientId, Secret = update.ClientSecret };
+          credentials = new FentaTorCredentials() { Id = scpService.ClientId, Secret = scpService.ClientSecret };
         }
 
         // Validate the credentials
