@@ -19,9 +19,9 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
     private readonly IScpServiceRepository _scpServiceRepository;
     private readonly IMapper _mapper;
 
-    public StopScpCommandHandler(IScpServiceRepository context, IMapper mapper, ILogger<StopScpCommandHandler> logger)
+    public StopScpCommandHandler(IScpServiceRepository scpServiceRepository, IMapper mapper, ILogger<StopScpCommandHandler> logger)
     {
-      _scpServiceRepository = context ?? throw new ArgumentNullException(nameof(context));
+      _scpServiceRepository = scpServiceRepository ?? throw new ArgumentNullException(nameof(scpServiceRepository));
       _mapper = mapper ?? throw new ArgumentNullException(nameof(mapper));
       _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }

@@ -23,9 +23,9 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
     private readonly IFentaTorApiWrapperFactory _fentaTorApiWrapperFactory;
     private readonly IScpCommandValidator _commandValidator;
 
-    public UpdateScpCommandHandler(IScpServiceRepository context, IMapper mapper, IFentaTorApiWrapperFactory fentaTorApiWrapperFactory, ILogger<UpdateScpCommandHandler> logger, IScpCommandValidator commandValidator)
+    public UpdateScpCommandHandler(IScpServiceRepository scpServiceRepository, IMapper mapper, IFentaTorApiWrapperFactory fentaTorApiWrapperFactory, ILogger<UpdateScpCommandHandler> logger, IScpCommandValidator commandValidator)
     {
-      _scpServiceRepository = context ?? throw new ArgumentNullException(nameof(context));
+      _scpServiceRepository = scpServiceRepository ?? throw new ArgumentNullException(nameof(scpServiceRepository));
       _mapper = mapper ?? throw new ArgumentNullException(nameof(mapper));
       _logger = logger ?? throw new ArgumentNullException(nameof(logger));
       _fentaTorApiWrapperFactory = fentaTorApiWrapperFactory ?? throw new ArgumentNullException(nameof(fentaTorApiWrapperFactory));
