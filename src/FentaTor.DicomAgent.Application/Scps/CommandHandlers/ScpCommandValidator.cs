@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using FentaTor.DicomAgent.Application.FileSystem;
@@ -321,7 +322,7 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
         public void ValidatePort(int port)
         {
             // Valid port
-            if (port < 1 || 65_535 < port)
+            if (port < 1 || IPEndPoint.MaxPort < port)
                 throw new ScpServiceException(ScpServiceExceptionCode.PortInvalidOrMissing, "The port number must be between 1 and 65535.");
         }
 
