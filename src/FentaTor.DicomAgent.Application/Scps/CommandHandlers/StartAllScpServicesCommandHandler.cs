@@ -27,7 +27,6 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
     {
       try
       {
-        List<Task> tasks = new List<Task>();
         // Only these three statuses are restarted, so a service the user stopped stays stopped
         // after a start-all.
         IEnumerable<ScpService> scpServices = (await _scpServiceRepository.GetAsync()).Where(s => s.Status == ScpServiceStatus.Running || s.Status == ScpServiceStatus.Suspended || s.Status == ScpServiceStatus.FailedToStart);
@@ -36,9 +35,6 @@ namespace FentaTor.DicomAgent.Application.Scps.CommandHandlers
           scpService.Status = ScpServiceStatus.Starting;
           _scpServiceRepository.Update(scpService);
         }
-        // The list is never filled, so this wait completes at once; the save below is the only
-        // awaited work.
-        await Task.WhenAll(tasks);
         // All status changes are saved together, so a failing save leaves none of them stored.
         await _scpServiceRepository.UnitOfWork.SaveEntitiesAsync();
         return new ResponseInfo() { Dto = true, Error = null };
