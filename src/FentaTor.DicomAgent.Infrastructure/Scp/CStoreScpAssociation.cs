@@ -214,16 +214,16 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
             {
                 try
                 {
-                    string str = DicomDatasetUtilities.BuildRelativePathForStorage(dicomDataset);
+                    string relativePath = DicomDatasetUtilities.BuildRelativePathForStorage(dicomDataset);
                     // Spaces are escaped so the relative path forms a valid Uri. LocalPath turns
                     // them back into spaces in the file name.
-                    string localPath = new Uri(localFileStorageRootDirectoryUri, str.Replace(" ", "%20")).LocalPath;
+                    string localPath = new Uri(localFileStorageRootDirectoryUri, relativePath.Replace(" ", "%20")).LocalPath;
                     // The parent directories of the target file are created on demand, so the
                     // storage path can be nested.
-                    string fullName = System.IO.Directory.GetParent(localPath).FullName;
-                    if (!System.IO.Directory.Exists(fullName))
+                    string directoryPath = System.IO.Directory.GetParent(localPath).FullName;
+                    if (!System.IO.Directory.Exists(directoryPath))
                     {
-                        System.IO.Directory.CreateDirectory(fullName);
+                        System.IO.Directory.CreateDirectory(directoryPath);
                     }
                     using (System.IO.FileStream fileStream = new System.IO.FileStream(localPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Write))
                     {
