@@ -110,22 +110,22 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
 
         private static IEnumerable<Models.FileSystemInfo> GetFileSystemInfos(string fullPath)
         {
-            List<Models.FileSystemInfo> lst = new List<Models.FileSystemInfo>();
+            List<Models.FileSystemInfo> fileSystemInfos = new List<Models.FileSystemInfo>();
             DirectoryInfo dir = new DirectoryInfo(fullPath);
             // Throws if the directory is removed or unreadable after the existence checks in
             // GetFiles.
             foreach (System.IO.FileSystemInfo fileOrDir in dir.GetFileSystemInfos("*.*"))
             {
-                Models.FileSystemInfo obj = new Models.FileSystemInfo
+                Models.FileSystemInfo fileSystemInfo = new Models.FileSystemInfo
                 {
                     Path = GetParentNameFromPath(fileOrDir.FullName),
                     Name = fileOrDir.Name,
                     IsDir = (fileOrDir.Attributes & FileAttributes.Directory) != 0
                 };
-                lst.Add(obj);
+                fileSystemInfos.Add(fileSystemInfo);
             }
             // order by name for directories and files 
-            return lst.OrderBy(x => x.Name).OrderByDescending(x => x.IsDir);
+            return fileSystemInfos.OrderBy(x => x.Name).OrderByDescending(x => x.IsDir);
         }
 
         /// <summary>
@@ -135,8 +135,8 @@ namespace FentaTor.DicomAgent.Infrastructure.FileSystem
         {
             // Only the platform separator is searched; a path without it gives -1 and Substring
             // throws.
-            var lastBackslashIndex = fullPath.LastIndexOf(Path.DirectorySeparatorChar);
-            return fullPath.Substring(0, lastBackslashIndex);
+            var lastSeparatorIndex = fullPath.LastIndexOf(Path.DirectorySeparatorChar);
+            return fullPath.Substring(0, lastSeparatorIndex);
         }
     }
 }
