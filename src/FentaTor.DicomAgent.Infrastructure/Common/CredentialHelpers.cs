@@ -9,14 +9,14 @@ namespace FentaTor.DicomAgent.Infrastructure.Common
     {
         public static FentaTorCredentials Parse(string credentialsFile)
         {
-            FentaTorCredentials insensitiveData;
+            FentaTorCredentials credentials;
             // Any read or parse failure becomes an AuthenticationFailure, so callers only need to
             // handle ScpServiceException.
             try
             {
                 using StreamReader reader = new StreamReader(credentialsFile);
                 string jsonString = reader.ReadToEnd();
-                insensitiveData = JsonSerializer.Deserialize<FentaTorCredentials>(jsonString);
+                credentials = JsonSerializer.Deserialize<FentaTorCredentials>(jsonString);
             }
             catch (FileNotFoundException fnfEx)
             {
@@ -30,12 +30,12 @@ namespace FentaTor.DicomAgent.Infrastructure.Common
             }
 
             // Missing and empty values are both rejected; whitespace passes.
-            if (string.IsNullOrEmpty(insensitiveData.Id) || string.IsNullOrEmpty(insensitiveData.Secret))
+            if (string.IsNullOrEmpty(credentials.Id) || string.IsNullOrEmpty(credentials.Secret))
             {
                 throw new ScpServiceException(ScpServiceExceptionCode.AuthenticationFailure, $"The 'id' and/or 'secret' in the credentials file '{credentialsFile}' are missing.");
             }
 
-            return insensitiveData;
+            return credentials;
         }
     }
 }
