@@ -16,9 +16,9 @@ namespace FentaTor.DicomAgent.Infrastructure.Common
         {
             // GetExecutingAssembly returns the assembly holding this class, so
             // GitVersionInformation must be compiled into it.
-            var entryAssembly = Assembly.GetExecutingAssembly();
-            var semver = entryAssembly.GetName().Version;
-            var gitVersion = entryAssembly.GetType("GitVersionInformation");
+            var executingAssembly = Assembly.GetExecutingAssembly();
+            var semver = executingAssembly.GetName().Version;
+            var gitVersion = executingAssembly.GetType("GitVersionInformation");
             // Each missing piece throws, so resolving this singleton fails instead of reporting a
             // partial version.
             if (gitVersion == null)
