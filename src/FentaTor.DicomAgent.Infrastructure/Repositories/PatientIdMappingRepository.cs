@@ -28,19 +28,19 @@ namespace FentaTor.DicomAgent.Infrastructure.Repositories
             _context = context ?? throw new ArgumentNullException(nameof(context));
         }
 
-        public PatientIdMapping Update(PatientIdMapping uidMapping)
+        public PatientIdMapping Update(PatientIdMapping patientIdMapping)
         {
-            return _context.PatientIdMappings.Update(uidMapping).Entity;
+            return _context.PatientIdMappings.Update(patientIdMapping).Entity;
         }
 
-        public PatientIdMapping Add(PatientIdMapping uidMapping)
+        public PatientIdMapping Add(PatientIdMapping patientIdMapping)
         {
-            return _context.PatientIdMappings.Add(uidMapping).Entity;
+            return _context.PatientIdMappings.Add(patientIdMapping).Entity;
         }
 
-        public void Delete(PatientIdMapping uidMapping)
+        public void Delete(PatientIdMapping patientIdMapping)
         {
-            _context.PatientIdMappings.Remove(uidMapping);
+            _context.PatientIdMappings.Remove(patientIdMapping);
         }
 
         public async ValueTask<PatientIdMapping> GetAsync(Guid guid)
