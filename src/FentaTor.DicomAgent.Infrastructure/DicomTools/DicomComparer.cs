@@ -333,11 +333,11 @@ namespace FentaTor.DicomAgent.Infrastructure.DicomTools
                 if (dicomFragment1 is null)
                 {
                     AddItem(null, null, null, _dataset1CompareResults, DicomContentItemCompareResult.None);
-                    AddItem(frameLabel, (uint)dicomFragment2.Size, null, _dataset2CompareResults, DicomContentItemCompareResult.Modified);
+                    AddItem(frameLabel, dicomFragment2.Size, null, _dataset2CompareResults, DicomContentItemCompareResult.Modified);
                 }
                 else if (dicomFragment2 is null)
                 {
-                    AddItem(frameLabel, (uint)dicomFragment1.Size, null, _dataset1CompareResults, DicomContentItemCompareResult.Modified);
+                    AddItem(frameLabel, dicomFragment1.Size, null, _dataset1CompareResults, DicomContentItemCompareResult.Modified);
                     AddItem(null, null, null, _dataset2CompareResults, DicomContentItemCompareResult.None);
                 }
                 else
@@ -352,8 +352,8 @@ namespace FentaTor.DicomAgent.Infrastructure.DicomTools
                         dicomContentItemCompareResult = DicomContentItemCompareResult.Modified;
                     }
 
-                    AddItem(frameLabel, (uint)dicomFragment1.Size, string.Empty, _dataset1CompareResults, dicomContentItemCompareResult);
-                    AddItem(frameLabel, (uint)dicomFragment2.Size, string.Empty, _dataset2CompareResults, dicomContentItemCompareResult);
+                    AddItem(frameLabel, dicomFragment1.Size, string.Empty, _dataset1CompareResults, dicomContentItemCompareResult);
+                    AddItem(frameLabel, dicomFragment2.Size, string.Empty, _dataset2CompareResults, dicomContentItemCompareResult);
                 }
             }
 
