@@ -142,8 +142,8 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             Encoding encoding = DicomEncoding.Default;
             // String values are written using the dataset's own Specific Character Set when it is
             // present.
-            if (dicomDatasetClone.TryGetSingleValue(DicomTag.SpecificCharacterSet, out string name))
-                encoding = DicomEncoding.GetEncoding(name);
+            if (dicomDatasetClone.TryGetSingleValue(DicomTag.SpecificCharacterSet, out string characterSet))
+                encoding = DicomEncoding.GetEncoding(characterSet);
             await AnonymizeDatasetInPlaceAsync(dicomDatasetClone, encoding, 0);
             // These two tags are added after anonymization, so configured rules never act on them.
             dicomDatasetClone.AddOrUpdate(DicomTag.PatientIdentityRemoved, "YES");
@@ -375,8 +375,8 @@ namespace FentaTor.DicomAgent.Infrastructure.Anonymization
             if (dicomDataset.Contains(DicomTag.PatientName))
             {
                 originalPatientName = dicomDataset.GetString(DicomTag.PatientName);
-                string patientNamelTag = $"({DicomTag.PatientName.Group:X4},{DicomTag.PatientName.Element:X4})";
-                Element patientNameElement = _anonymizationConfiguration.Elements.SingleOrDefault(e => e.Tag == patientNamelTag);
+                string patientNameTag = $"({DicomTag.PatientName.Group:X4},{DicomTag.PatientName.Element:X4})";
+                Element patientNameElement = _anonymizationConfiguration.Elements.SingleOrDefault(e => e.Tag == patientNameTag);
                 // The original ID is passed so that a generated name is keyed on the patient, not
                 // on the name.
                 await ApplyPatientNameRuleAsync(patientNameElement, dicomDataset, encoding, originalPatientId, anonymizedPatientId, originalPatientName);
