@@ -50,11 +50,11 @@ namespace FentaTor.DicomAgent.Infrastructure.Extensions
                 _ = Directory.CreateDirectory(sqLiteDirectory);
             }
 
-            string SqLiteConnectionString = string.Format("Data Source={0}", Path.Combine(sqLiteDirectory, sqLiteName));
+            string sqLiteConnectionString = string.Format("Data Source={0}", Path.Combine(sqLiteDirectory, sqLiteName));
             // AddDbContext registers the context as scoped; the transient repositories below get
             // the context of the scope they are resolved in. Migrations are looked up in the named
             // assembly, so renaming it breaks them.
-            services.AddDbContext<ScpServiceContext>(options => options.UseSqlite(SqLiteConnectionString, b => b.MigrationsAssembly("FentaTor.DicomAgent.Infrastructure")));
+            services.AddDbContext<ScpServiceContext>(options => options.UseSqlite(sqLiteConnectionString, b => b.MigrationsAssembly("FentaTor.DicomAgent.Infrastructure")));
             services.AddTransient<IScpServiceRepository, ScpServiceRepository>();
             services.AddTransient<IUidMappingRepository, UidMappingRepository>();
             services.AddTransient<IPatientIdMappingRepository, PatientIdMappingRepository>();

@@ -106,12 +106,12 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
                 {
                     try
                     {
-                        AnonymizationConfiguration AnonymizationConfiguration = new AnonymizationConfiguration();
+                        AnonymizationConfiguration anonymizationConfiguration = new AnonymizationConfiguration();
                         // Opening it first makes a missing or locked file fail here. The stream
                         // stays open for the life of this configuration.
                         cStoreScpConfiguration._anonymizationConfigurationFileStream = new FileStream(scpService.AnonymizationConfigurationPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                        AnonymizationConfiguration.LoadXml(scpService.AnonymizationConfigurationPath);
-                        cStoreScpConfiguration.Anonymizer = new Anonymizer(versionProvider, uidGenerator, patientAnonymizedStringProvider, AnonymizationConfiguration, serviceScopeFactory, loggerFactory);
+                        anonymizationConfiguration.LoadXml(scpService.AnonymizationConfigurationPath);
+                        cStoreScpConfiguration.Anonymizer = new Anonymizer(versionProvider, uidGenerator, patientAnonymizedStringProvider, anonymizationConfiguration, serviceScopeFactory, loggerFactory);
                     }
                     catch (Exception ex)
                     {
