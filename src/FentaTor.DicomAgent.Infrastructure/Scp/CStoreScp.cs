@@ -70,13 +70,13 @@ public class CStoreScp : DicomService, ICStoreScp, IDicomServiceProvider, IDicom
         // The association helper is created before the accept is sent, so it already exists when
         // C-STORE requests arrive. It is only set on this accepted path.
         _cStoreScpAssociation = await CStoreScpAssociation.CreateAsync(scpConfiguration, _logger, _dicomSource);
-        _logger.Log(LogLevel.Info, $"[{_dicomSource}] Association accepted.", "FentaTor DICOM Agent");
+        _logger.Log(LogLevel.Info, $"[{_dicomSource}] Association accepted.", DicomLogger.FENTATOR_DICOM_AGENT_TAG);
         await SendAssociationAcceptAsync(association);
     }
 
     public async Task OnReceiveAssociationReleaseRequestAsync() {
         await SendAssociationReleaseResponseAsync();
-        _logger.Log(LogLevel.Info, $"[{_dicomSource}] Association released.", "FentaTor DICOM Agent");
+        _logger.Log(LogLevel.Info, $"[{_dicomSource}] Association released.", DicomLogger.FENTATOR_DICOM_AGENT_TAG);
         // The release response is sent before CompleteAsync, so the remote side is not kept
         // waiting while received data is completed.
         await _cStoreScpAssociation.CompleteAsync();

@@ -120,7 +120,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
             LogReceivedSummary();
             if (_cStoreTasks.Count > 0)
             {
-                _logger.Log(LogLevel.Info, $@"[{_dicomSource}] Waiting for storage to complete.", new object[] { "FentaTor DICOM Agent" });
+                _logger.Log(LogLevel.Info, $@"[{_dicomSource}] Waiting for storage to complete.", new object[] { DicomLogger.FENTATOR_DICOM_AGENT_TAG });
                 // All store tasks must finish before the summaries run, since the summaries read
                 // the results those tasks record.
                 await Task.WhenAll(_cStoreTasks);
@@ -267,7 +267,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
             // uploads were already recorded as UploadFailed.
             if (_configuration.IsFentaTorCloudStorageEnabled && _requestToUploadResults?.Count > 0)
             {
-                _logger.Log(LogLevel.Info, $@"[{_dicomSource}] Waiting for FentaTor upload processing to complete.", new object[] { "FentaTor DICOM Agent" });
+                _logger.Log(LogLevel.Info, $@"[{_dicomSource}] Waiting for FentaTor upload processing to complete.", new object[] { DicomLogger.FENTATOR_DICOM_AGENT_TAG });
                 try
                 {
                     var uploadResults = _requestToUploadResults.Values.ToList();
@@ -343,7 +343,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
             }
             else
             {
-                _logger.Log(LogLevel.Info, $@"[{_dicomSource}] Received: No SOP Instances", new object[] { "FentaTor DICOM Agent" });
+                _logger.Log(LogLevel.Info, $@"[{_dicomSource}] Received: No SOP Instances", new object[] { DicomLogger.FENTATOR_DICOM_AGENT_TAG });
             }
         }
 
@@ -427,7 +427,7 @@ namespace FentaTor.DicomAgent.Infrastructure.Scp
                 }
                 else
                 {
-                    _logger.Log(LogLevel.Info, message, new object[] { "FentaTor DICOM Agent" });
+                    _logger.Log(LogLevel.Info, message, new object[] { DicomLogger.FENTATOR_DICOM_AGENT_TAG });
                 }
             }
         }
